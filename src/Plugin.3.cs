@@ -22,12 +22,6 @@ using Object = UnityEngine.Object;
 
 namespace UniqueLootControl
 {
-    [BepInPlugin("local.uniquelootcontrol", "UniqueLootControl", "0.2.38")]
-    [BepInDependency("org.bepinex.plugins.creaturelevelcontrol")]
-    [BepInDependency("catharis.WildWeapons", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("warpalicious.More_World_Locations_AIO", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("project.valheim.absolcalibur", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("org.bepinex.plugins.jewelcrafting", BepInDependency.DependencyFlags.SoftDependency)]
     public sealed partial class Plugin : BaseUnityPlugin
     {
         /// <summary>
@@ -212,11 +206,11 @@ namespace UniqueLootControl
         {
             if (materialRates == null || data.GetInt(MaterialsDone, 0) != 0) return;
             var rates = materialRates.ForMonster(rule.Biome, rule.Rank, rule.Threat, stars, affixed);
-            if (rates.essence <= 0d && rates.aura <= 0d) return;
+            if (rates.Essence <= 0d && rates.Aura <= 0d) return;
             // The flag is set before any spawn, so an exception during payout cannot lead to a
             // second payout for the same creature. Zero-rate monsters are never flagged.
             data.Set(MaterialsDone, 1);
-            var rolls = new MaterialRolls { EssenceChance = rates.essence, EssenceRoll = MaterialRng.NextDouble(), AuraChance = rates.aura, AuraRoll = MaterialRng.NextDouble() };
+            var rolls = new MaterialRolls { EssenceChance = rates.Essence, EssenceRoll = MaterialRng.NextDouble(), AuraChance = rates.Aura, AuraRoll = MaterialRng.NextDouble() };
             LogMaterialRolls("MONSTER", data.m_uid, rule.Biome, rolls);
             foreach (var reward in MaterialWinners(rule.Biome, rolls))
             {
@@ -249,9 +243,9 @@ namespace UniqueLootControl
         {
             if (materialRates == null) return default;
             var rates = materialRates.ForChest(biome, tier);
-            if (rates.essence <= 0d && rates.aura <= 0d) return default;
+            if (rates.Essence <= 0d && rates.Aura <= 0d) return default;
             var draws = ChestDraw.ForMaterials(world, id);
-            return new MaterialRolls { EssenceChance = rates.essence, EssenceRoll = draws.essence, AuraChance = rates.aura, AuraRoll = draws.aura };
+            return new MaterialRolls { EssenceChance = rates.Essence, EssenceRoll = draws.Chance, AuraChance = rates.Aura, AuraRoll = draws.Roll };
         }
 
         /// <summary>

@@ -21,12 +21,6 @@ using System.Runtime.CompilerServices;
 
 namespace UniqueLootControl
 {
-    [BepInPlugin("local.uniquelootcontrol", "UniqueLootControl", "0.2.38")]
-    [BepInDependency("org.bepinex.plugins.creaturelevelcontrol", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("catharis.WildWeapons", BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("warpalicious.More_World_Locations_AIO", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("project.valheim.absolcalibur", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("org.bepinex.plugins.jewelcrafting", BepInDependency.DependencyFlags.HardDependency)]
     public sealed partial class Plugin : BaseUnityPlugin
     {
         /// <summary>

@@ -223,8 +223,8 @@ if(m==null&&native){m=MatchGeneratedChest(chest,data,prefab,rows);evidence="gene
 }
 if(m==null){if(chestAudit.Value)Logger.LogInfo((native?"[ULC] CHEST_NATIVE_DEFER":"[ULC] CHEST_NO_BINDING")+" id="+id+" prefab="+prefab+" pos="+ExactPosition(pos)+" saved="+saved);return null;}
 Logger.LogInfo("[ULC] CHEST_CLASSIFY id="+id+" evidence="+evidence+" location="+m[1]+" room="+m[3]+" tier="+m[5]+" chance="+m[6]+"%");
-// A payout also needs the legacy filter installed and CheckLegacyChest to return Accepted.
-if(!LiveReady()||!legacyDropReady||(int)CheckLegacyChest(world,prefab,id,pos)!=(int)ProvenanceState.Accepted)return null;
+// A payout also needs the legacy filter installed and CheckLegacyChest to return Clear.
+if(!LiveReady()||!legacyDropReady||CheckLegacyChest(world,prefab,id,pos)!=LedgerResult.Clear)return null;
 var randomPool=RewardPolicy.AvailableRewardPool(rules.BiomePool(m[0]));
 var materials=PlanChestMaterials(world,id,m[0],m[5]);
 if(randomPool.Length==0&&!materials.Enabled)return null;

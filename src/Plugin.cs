@@ -819,7 +819,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             // replaced it.
             if (pendingOpen is not null)
             {
-                EndChestOpen(pendingOpen, success: false, "exception", release: true);
+                EndChestOpen(pendingOpen, false, "exception");
             }
         }
     }
@@ -881,12 +881,12 @@ public sealed partial class Plugin : BaseUnityPlugin
         if (pendingOpen is not null)
         {
             // A repeat click on the same chest, or any click while a write awaits confirmation, is
-            // absorbed; otherwise the earlier open is abandoned without releasing its grant.
+            // absorbed; otherwise the earlier open is abandoned without showing its chest.
             if (pendingOpen.Data.m_uid.Equals(probe.m_uid) || pendingOpen.Wrote)
             {
                 return true;
             }
-            EndChestOpen(pendingOpen, success: false, "another-open", release: false);
+            EndChestOpen(pendingOpen, false, "another-open", false);
         }
         if (unconfirmedWrites.TryGetValue(probe.m_uid, out PendingOpen? retained))
         {
@@ -938,7 +938,7 @@ public sealed partial class Plugin : BaseUnityPlugin
     /// One step of a pending open. It ends on unload or timeout, waits while this client does not
     /// own the chest, and ends if ownership changed after it was pinned. Once a plan is present and
     /// the inventory revision still matches, it commits the chest locally and sends the ZDO to the
-    /// server. It then sends First or Retry requests every NetworkPoll seconds.
+    /// server. It then sends Grant or Confirm requests every NetworkPoll seconds.
     /// </summary>
     private void AdvanceChestOpen(PendingOpen open, float now)
     {
@@ -950,13 +950,13 @@ public sealed partial class Plugin : BaseUnityPlugin
             || Player.m_localPlayer == null
         )
         {
-            // Unloading does not release the grant, but a timeout does.
-            EndChestOpen(open, success: false, "unloaded", release: false);
+            // Both end with a Cancel while nothing was written; only the timeout shows the chest.
+            EndChestOpen(open, false, "unloaded", false);
             return;
         }
         if (now >= open.Deadline)
         {
-            EndChestOpen(open, success: false, "timeout", release: true);
+            EndChestOpen(open, false, "timeout");
             return;
         }
         if (!view.IsOwner())
@@ -967,7 +967,7 @@ public sealed partial class Plugin : BaseUnityPlugin
         // owner revision means another owner may have written.
         if (open.Revision >= 0 && open.Revision != open.Data.OwnerRevision)
         {
-            EndChestOpen(open, success: false, "ownership-changed", release: false);
+            EndChestOpen(open, false, "ownership-changed", false);
             return;
         }
         open.Revision = open.Data.OwnerRevision;
@@ -990,10 +990,10 @@ public sealed partial class Plugin : BaseUnityPlugin
                     open.Revision,
                     open.Data.GetInt(ChestDone) != 0
                 )
-                || !CanCommitChest(open.Chest, open.Data, open.Plan, allowEmpty: true)
+                || !CanCommitChest(open.Chest, open.Data, open.Plan, reload: true)
             )
             {
-                EndChestOpen(open, success: false, "precondition", release: true);
+                EndChestOpen(open, false, "precondition");
                 return;
             }
             // Wrote is set and the open is kept in unconfirmedWrites before committing, so the
@@ -1002,7 +1002,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             unconfirmedWrites[open.Data.m_uid] = open;
             CommitChest(open.Chest, open.Data, open.Plan, "first-open", open.Request);
             ZDOMan.instance.ForceSendZDO(ServerPeerId(), open.Data.m_uid);
-            // Setting NextSend to now makes the Retry go out in this same step.
+            // Setting NextSend to now makes the Confirm go out in this same step.
             open.NextSend = now;
         }
         // While a plan exists but is not yet written, no request is sent; the step waits for the
@@ -1015,8 +1015,8 @@ public sealed partial class Plugin : BaseUnityPlugin
         SendChestRequest(
             open,
             open.Wrote
-                ? ChestRequest.Retry
-                : ChestRequest.First
+                ? ChestRequest.Confirm
+                : ChestRequest.Grant
         );
     }
 
