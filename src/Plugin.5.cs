@@ -507,6 +507,8 @@ public sealed partial class Plugin : BaseUnityPlugin
 			List<ItemStand> stands = AccessTools.Field(type, "itemStands")?.GetValue(__instance) as List<ItemStand>;
 			string attached = ((stands == null) ? "unknown" : string.Join(",", stands.Select((ItemStand stand) => ((Object)(object)stand == (Object)null) ? "missing" : stand.GetAttachedItem().ToString())));
 			instance.Logger.LogInfo((object)string.Format("[ULC] PUZZLE_TRIGGER world={0} type={1} triggerPos={2} accepted={3} offeringPrefab={4} standCount={5} attachedHashesAfter={6} door={7} doorId={8} doorPos={9}", instance.WorldId(), type.FullName, ExactPosition(__instance.transform.position), __result, ((Object)offering)?.name ?? "none", stands?.Count ?? 0, attached, instance.RegisteredPrefab(doorZdo) ?? "missing", doorZdo?.m_uid.ToString() ?? "missing", doorPosition));
+			// The offering attempt is still current here, between the door postfix and EndOffering.
+			instance.UnlockCatacombReward(__instance, doorZdo);
 		}
 		catch (Exception ex)
 		{

@@ -202,6 +202,7 @@ else if(autoChestLive.Value||chestAudit.Value){
 // The matched rule ID is stored on the ZDO only when automatic rolls are live and the row comes
 // from the table, so later opens can find it through the recorded-rule lookup.
 if(m==null&&native){m=MatchGeneratedChest(chest,data,prefab,rows);evidence="generation-context";if(m!=null&&autoChestLive.Value&&rows.Contains(m)){data.Set(ChestRule,RewardPolicy.ChestRuleId(m));}}
+  if(m==null&&!native&&prefab==RewardPolicy.CatacombT4Rule[4]&&IsSelectedCatacombChest(data)){m=RewardPolicy.CatacombT4Rule;evidence="catacomb-t4-door";}
   if(m==null&&!native){
     m=RewardPolicy.ResolveRecordedChestRule(data.GetString(ChestRule,""),prefab,rows,excludedRows,IsPuzzleChestSite);
     if(m!=null)evidence="recorded-generation-rule";
@@ -236,7 +237,7 @@ var decision=new Decision{Chance=n,RandomPool=randomPool};string y=decision.Sele
  // Example: a chance of 0.75 and a first value of 0.006 gives 0.6 < 0.75, so it hits, and with
  // four candidates a second value of 0.5 picks index 2.
  var legendaryDraw=ChestDraw.ForChest(world,id,true); double legendaryChance=randomPool.Length==0?0:RewardPolicy.LegendaryChestChance(m[0],legendaryChestPercent.Value,legendaryChestStepPercent.Value); string[] candidates=legendaryChance>0?RegisteredLegendaryCandidates():Array.Empty<string>(); if(candidates.Length==0)legendaryChance=0; string legendary=legendaryDraw.Item1*100<legendaryChance?candidates[(int)(legendaryDraw.Item2*candidates.Length)]:null;
-return new ChestPlan{Biome=m[0],Location=m[1],Room=m[3],Tier=m[5],Prefab=prefab,Chance=n,Roll=rr.Item1,Item=y,Pool=string.Join(",",randomPool),Puzzle=false,LegendaryItem=legendary,LegendaryChance=legendaryChance,LegendaryRoll=legendaryDraw.Item1,Materials=materials};
+return new ChestPlan{Biome=m[0],Location=m[1],Room=m[3],Tier=m[5],Prefab=prefab,Chance=n,Roll=rr.Item1,Item=y,Pool=string.Join(",",randomPool),Puzzle=evidence=="catacomb-t4-door",LegendaryItem=legendary,LegendaryChance=legendaryChance,LegendaryRoll=legendaryDraw.Item1,Materials=materials};
 }
 
 private bool CanCommitChest(Container chest,ZDO data,ChestPlan plan,bool reload)
