@@ -17,8 +17,7 @@
  * net.Connect(serverUid, out ZRpc server). Connect(uid, out remote) adds a peer and returns the far
  * end of its link, which the host or a test holds to play that machine. Awake keeps a ZDOMan made
  * before it; destroying the ZNet clears ZDOMan.instance and ZRoutedRpc.instance. A ZNetView sets
- * up on first use too, so it is ready for the Awake of components before it (the game wakes views
- * first).
+ * up on first use of its RPCs too; its ZDO exists once it has woken (the game wakes views first).
  */
 using System;
 using System.Collections.Generic;
@@ -56,11 +55,8 @@ public class ZNetView : MonoBehaviour
         if (m_zdo != null && ZNetScene.instance != null) ZNetScene.instance.RemoveInstance(m_zdo, this);
     }
 
-    public ZDO GetZDO()
-    {
-        Init();
-        return m_zdo;
-    }
+    /// <summary>The object's ZDO; none before the view has woken, as in the game.</summary>
+    public ZDO GetZDO() => m_initFor == GetInstanceID() ? m_zdo : null;
 
     public bool IsValid() => GetZDO() != null;
     public bool IsOwner() => GetZDO() != null && m_zdo.IsOwner();
