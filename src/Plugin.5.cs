@@ -455,6 +455,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 		// The selection is stored as the chest's uid string, which IsSelectedCatacombChest
 		// compares against.
 		doorZdo.Set(CatacombDoorSelection, selected.m_uid.ToString());
+		selected.Set(CatacombChestUnlocked, 1);
 		// On a client with a known server peer, the door ZDO is pushed to the server right away so
 		// the server sees the selection.
 		if ((Object)(object)chestSession != (Object)null && !chestSession.IsServer() && ServerPeerId() != 0)

@@ -197,8 +197,6 @@ namespace UniqueLootControl
             // The chest is marked done before any item is added, so it stays marked even if an add
             // fails.
             data.Set(ChestDone, 1);
-            // A puzzle plan's chest becomes the catacomb reward here.
-            if (plan.Puzzle) data.Set(CatacombChestUnlocked, 1);
             // string.Join turns null plan fields into empty segments, so the rule always has five
             // pipe-separated parts.
             data.Set(ChestRule, string.Join("|", plan.Biome, plan.Location, plan.Room, plan.Prefab, plan.Tier));
