@@ -188,13 +188,7 @@ namespace UniqueLootControl.Tests
         [Fact]
         public void ShippedRulesAgreeWithThePolicy()
         {
-            string dir = AppContext.BaseDirectory;
-            while (dir != null && !Directory.Exists(Path.Combine(dir, "src", "Rules")))
-            {
-                dir = Path.GetDirectoryName(dir);
-            }
-            Assert.NotNull(dir);
-            dir = Path.Combine(dir, "src", "Rules");
+            string dir = Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), "Rules");
             var rates = new MaterialRates(dir);
             var rules = new RuleEngine(dir);
             foreach (CreatureRule rule in rules.Creatures.Where(rule => rule.Enabled && rule.Threat != "D"))
