@@ -87,9 +87,13 @@ namespace UniqueLootControl.Tests
             Assert.Contains("evidence=prefab-policy", Line("CHEST_CLASSIFY"));
             Assert.True(Holds(chest, Line("CHEST_ROLL").Split("choice=")[1]));
             Line("LOOT_CUE_SOUND");
+            // The chest cue places a timed beam of its own at the chest.
+            Assert.Null(UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None).Single(g => g.name == "ULC_LootBeam").transform.parent);
             Assert.Contains("reason=confirmed wrote=True confirmed=True", Line("CHEST_NET_END"));
             Assert.True(InventoryGui.instance.IsContainerOpen());
             Assert.Equal(1, Zdo(chest).GetInt(Done));
+            Host.Frames(1, 3f);
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None), g => g.name == "ULC_LootBeam");
         }
 
         [Theory]
