@@ -82,7 +82,7 @@ namespace UniqueLootControl
         /// Skips the header line, blank lines and lines starting with '#'. Any row whose tab-split
         /// width differs from the expected count throws, naming the file and the line.
         /// </summary>
-        private static string[][] ReadRows(string directory, string name, int columns) => File.ReadLines(Path.Combine(directory, name))
+        internal static string[][] ReadRows(string directory, string name, int columns) => File.ReadLines(Path.Combine(directory, name))
             .Skip(1).Where(line => !string.IsNullOrWhiteSpace(line) &&
                 !line.StartsWith("#", StringComparison.Ordinal))
             .Select(line => {

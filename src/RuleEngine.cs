@@ -82,27 +82,20 @@ namespace UniqueLootControl
             pools.TryGetValue(biome, out string[] pool) ? (string[])pool.Clone() : Array.Empty<string>();
 
         /// <summary>
-        /// Same format as the other Rules tables: a header line, then tab-separated rows of a fixed
-        /// width, skipping blank and '#' lines. A row of another width or with a value that does
-        /// not parse throws, naming the file and the line.
+        /// Read as MaterialRates reads its tables; a row with a value that does not parse also
+        /// throws, naming the file and the line.
         /// </summary>
         private static T[] ReadRows<T>(string directory, string name, int columns, Func<string[], T> parse)
-            => File.ReadLines(Path.Combine(directory, name)).Skip(1)
-            .Where(line => !string.IsNullOrWhiteSpace(line) && !line.StartsWith("#", StringComparison.Ordinal))
-            .Select(line =>
+            => MaterialRates.ReadRows(directory, name, columns).Select(row =>
             {
-                string[] row = line.Split('\t');
                 try
                 {
-                    if (row.Length == columns)
-                    {
-                        return parse(row);
-                    }
+                    return parse(row);
                 }
                 catch (FormatException)
                 {
+                    throw new InvalidDataException(name + ": " + string.Join("\t", row));
                 }
-                throw new InvalidDataException(name + ": " + line);
             }).ToArray();
 
         private static string OneOf(string value, string[] allowed) =>

@@ -65,7 +65,6 @@ public class ZDO
     }
 
     public long GetOwner() => m_owner;
-    public bool HasOwner() => m_owner != 0;
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
 
     public void SetOwner(long uid)

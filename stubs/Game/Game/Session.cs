@@ -60,7 +60,6 @@ public class ZNetView : MonoBehaviour
 
     public bool IsValid() => GetZDO() != null;
     public bool IsOwner() => GetZDO() != null && m_zdo.IsOwner();
-    public void ClaimOwnership() => GetZDO()?.SetOwner(ZDOMan.GetSessionID());
 
     public void Register(string name, Action<long> f) => Add(name, (sender, args) => f(sender));
     public void Register<T>(string name, Action<long, T> f) => Add(name, (sender, args) => f(sender, (T)args[0]));
@@ -228,7 +227,7 @@ public class ZPackage
     private static readonly Dictionary<Type, Func<ZPackage, object>> s_readers = new Dictionary<Type, Func<ZPackage, object>>
     {
         [typeof(ZPackage)] = p => p.ReadPackage(), [typeof(byte[])] = p => p.ReadByteArray(), [typeof(int)] = p => p.ReadInt(),
-        [typeof(uint)] = p => p.ReadUInt(), [typeof(long)] = p => p.ReadLong(), [typeof(ulong)] = p => p.ReadULong(),
+        [typeof(uint)] = p => p.ReadUInt(), [typeof(long)] = p => p.ReadLong(),
         [typeof(byte)] = p => p.ReadByte(), [typeof(bool)] = p => p.ReadBool(), [typeof(string)] = p => p.ReadString(),
         [typeof(double)] = p => p.ReadDouble(), [typeof(float)] = p => p.ReadSingle(), [typeof(Vector3)] = p => p.ReadVector3(),
         [typeof(Quaternion)] = p => p.ReadQuaternion(), [typeof(ZDOID)] = p => p.ReadZDOID(),
@@ -254,7 +253,6 @@ public class ZPackage
     public void Write(int value) => m_writer.Write(value);
     public void Write(uint value) => m_writer.Write(value);
     public void Write(long value) => m_writer.Write(value);
-    public void Write(ulong value) => m_writer.Write(value);
     public void Write(byte value) => m_writer.Write(value);
     public void Write(bool value) => m_writer.Write(value);
     public void Write(string value) => m_writer.Write(value);
@@ -269,7 +267,6 @@ public class ZPackage
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
     public byte ReadByte() => m_reader.ReadByte();
     public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();

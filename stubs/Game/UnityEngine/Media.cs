@@ -120,7 +120,6 @@ namespace UnityEngine
             pixels = colors.ToArray();
         }
 
-        public Color32[] GetPixels32() => pixels.ToArray();
 
         /// <summary>
         /// Uploads the pixels to the graphics device. The stand-in has none, so the pixels stay as set
