@@ -425,7 +425,7 @@ namespace UniqueLootControl
         /// </summary>
         private void Start()
         {
-            if (harmony == null || rules == null || modEnabled?.Value != true || SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null) return;
+            if (harmony == null || !patchReady || rules == null || modEnabled?.Value != true || SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null) return;
             gradeUiHarmony = new Harmony("local.uniquelootcontrol.grade-ui");
             try
             {
