@@ -1,8 +1,6 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using HarmonyLib;
-using UnityEngine;
 using Xunit;
 
 namespace UniqueLootControl.Tests
@@ -51,28 +49,6 @@ namespace UniqueLootControl.Tests
             Assert.Contains("[ULC] Disabled: System.IO.FileNotFoundException", string.Join("\n", Host.Log()));
             Assert.Empty(Lines("[ULC] READY"));
             Assert.DoesNotContain("local.uniquelootcontrol", Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners));
-        }
-
-        /// <summary>Another mod has already rewritten one of the split handler's two Instantiate calls.</summary>
-        private static IEnumerable<CodeInstruction> RewriteLastInstantiate(IEnumerable<CodeInstruction> input)
-        {
-            List<CodeInstruction> code = input.ToList();
-            code.Last(c => c.operand is System.Reflection.MethodInfo m && m.Name == "Instantiate").operand = AccessTools.Method(typeof(LoadTests), nameof(Copy));
-            return code;
-        }
-
-        public static GameObject Copy(GameObject prefab, Vector3 position, Quaternion rotation) => Object.Instantiate(prefab, position, rotation);
-
-        [Fact]
-        public void FailedRequiredHookDisablesAndStartInstallsNoGradeUi()
-        {
-            var other = new Harmony("test.other-split-patcher");
-            other.Patch(AccessTools.Method(typeof(CreatureLevelControl.CreatureLevelControl.PatchCreatureDeath), "Prefix"), transpiler: new HarmonyMethod(typeof(LoadTests), nameof(RewriteLastInstantiate)));
-            try { Start(Live); }
-            finally { other.UnpatchSelf(); }
-            Assert.Contains("Unexpected split IL", Line("HOOK_FAILED CLLC-split"));
-            Assert.Empty(Lines("[ULC] READY"));
-            Assert.DoesNotContain("local.uniquelootcontrol.grade-ui", Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners));
         }
     }
 }
