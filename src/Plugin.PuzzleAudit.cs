@@ -29,23 +29,23 @@ public sealed partial class Plugin : BaseUnityPlugin
 	private static bool CraftGuard(InventoryGui __instance)
 	{
 		Plugin instance = Instance;
-		if ((Object)(object)instance == (Object)null || !instance.patchReady || !instance.modEnabled.Value || !instance.restrictCrafting.Value)
+		if (instance == null || !instance.patchReady || !instance.modEnabled.Value || !instance.restrictCrafting.Value)
 		{
 			return true;
 		}
 		Recipe recipe = instance.craftRecipeField.GetValue(__instance) as Recipe;
-		if ((Object)(object)recipe == (Object)null || (Object)(object)recipe.m_item == (Object)null || instance.craftUpgradeField.GetValue(__instance) is ItemDrop.ItemData)
+		if (recipe == null || recipe.m_item == null || instance.craftUpgradeField.GetValue(__instance) is ItemDrop.ItemData)
 		{
 			return true;
 		}
 		// The rules are keyed by the prefab's GameObject name, so the lookup is exact and
 		// case-sensitive.
-		string name = ((Object)((Component)recipe.m_item).gameObject).name;
+		string name = recipe.m_item.gameObject.name;
 		if (!instance.rules.Items.ContainsKey(name))
 		{
 			return true;
 		}
-		instance.Logger.LogInfo((object)("[ULC] BLOCKED unique craft " + name));
+		instance.Logger.LogInfo("[ULC] BLOCKED unique craft " + name);
 		return false;
 	}
 
@@ -55,16 +55,16 @@ public sealed partial class Plugin : BaseUnityPlugin
 	/// </summary>
 	private void InstallBreeding()
 	{
-		MethodInfo procreate = AccessTools.DeclaredMethod(typeof(Procreation), "Procreate", Type.EmptyTypes, null);
-		MethodInfo growUpdate = AccessTools.DeclaredMethod(typeof(Growup), "GrowUpdate", Type.EmptyTypes, null);
+		MethodInfo procreate = AccessTools.DeclaredMethod(typeof(Procreation), "Procreate", Type.EmptyTypes);
+		MethodInfo growUpdate = AccessTools.DeclaredMethod(typeof(Growup), "GrowUpdate", Type.EmptyTypes);
 		if (procreate == null || growUpdate == null)
 		{
 			throw new MissingMethodException("Procreation.Procreate or Growup.GrowUpdate");
 		}
 		// The finalizer pairs with each prefix so the depth counter is undone even if the original
 		// throws.
-		harmony.Patch((MethodBase)procreate, new HarmonyMethod(typeof(Plugin), "BirthPrefix", (Type[])null), (HarmonyMethod)null, (HarmonyMethod)null, new HarmonyMethod(typeof(Plugin), "BreedingFinalizer", (Type[])null), (HarmonyMethod)null);
-		harmony.Patch((MethodBase)growUpdate, new HarmonyMethod(typeof(Plugin), "GrowPrefix", (Type[])null), (HarmonyMethod)null, (HarmonyMethod)null, new HarmonyMethod(typeof(Plugin), "BreedingFinalizer", (Type[])null), (HarmonyMethod)null);
+		harmony.Patch(procreate, prefix: new HarmonyMethod(typeof(Plugin), "BirthPrefix"), finalizer: new HarmonyMethod(typeof(Plugin), "BreedingFinalizer"));
+		harmony.Patch(growUpdate, prefix: new HarmonyMethod(typeof(Plugin), "GrowPrefix"), finalizer: new HarmonyMethod(typeof(Plugin), "BreedingFinalizer"));
 		breedingReady = true;
 	}
 
@@ -74,7 +74,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 	/// </summary>
 	private static void BirthPrefix(out bool __state)
 	{
-		__state = (Object)(object)Instance != (Object)null && Instance.patchReady && Instance.modEnabled.Value;
+		__state = Instance != null && Instance.patchReady && Instance.modEnabled.Value;
 		if (__state)
 		{
 			breedingDepth++;
@@ -89,19 +89,19 @@ public sealed partial class Plugin : BaseUnityPlugin
 	{
 		__state = false;
 		Plugin instance = Instance;
-		if ((Object)(object)instance == (Object)null || !instance.patchReady || !instance.modEnabled.Value || (Object)(object)__instance == (Object)null)
+		if (instance == null || !instance.patchReady || !instance.modEnabled.Value || __instance == null)
 		{
 			return;
 		}
-		Character character = ((Component)__instance).GetComponent<Character>();
-		ZNetView view = ((Component)__instance).GetComponent<ZNetView>();
-		ZDO zdo = (((Object)(object)view == (Object)null) ? null : view.GetZDO());
+		Character character = __instance.GetComponent<Character>();
+		ZNetView view = __instance.GetComponent<ZNetView>();
+		ZDO zdo = view == null ? null : view.GetZDO();
 		WeakReference<Character> pending;
 		Character target;
 		// Instance IDs can be reused after an object is destroyed, so the weak reference must
 		// still point to this exact character for the entry to count.
-		bool pendingExclusion = (Object)(object)character != (Object)null && PendingExclusion.TryGetValue(((Object)character).GetInstanceID(), out pending) && pending.TryGetTarget(out target) && (object)character == target;
-		if (((Object)(object)character != (Object)null && character.IsTamed()) || pendingExclusion || (zdo != null && zdo.GetInt(ChildKey, 0) != 0))
+		bool pendingExclusion = character != null && PendingExclusion.TryGetValue(character.GetInstanceID(), out pending) && pending.TryGetTarget(out target) && (object)character == target;
+		if ((character != null && character.IsTamed()) || pendingExclusion || (zdo != null && zdo.GetInt(ChildKey, 0) != 0))
 		{
 			breedingDepth++;
 			__state = true;
@@ -131,11 +131,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 		{
 			FieldInfo stateField = AccessTools.Field(typeof(Door).Assembly.GetType("ZDOVars"), "s_state");
 			puzzleDoorView = AccessTools.Field(typeof(Door), "m_nview");
-			MethodInfo useDoor = AccessTools.DeclaredMethod(typeof(Door), "RPC_UseDoor", new Type[2]
-			{
-				typeof(long),
-				typeof(bool)
-			}, (Type[])null);
+			MethodInfo useDoor = AccessTools.DeclaredMethod(typeof(Door), "RPC_UseDoor", new[] { typeof(long), typeof(bool) });
 			if (stateField == null || stateField.FieldType != typeof(int) || puzzleDoorView == null || useDoor == null)
 			{
 				throw new MissingMemberException("Door.RPC_UseDoor / m_nview / ZDOVars.s_state");
@@ -143,7 +139,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 			// The door-state key is read once from the static ZDOVars.s_state field and reused by
 			// both door hooks.
 			puzzleDoorStateKey = (int)stateField.GetValue(null);
-			harmony.Patch((MethodBase)useDoor, new HarmonyMethod(typeof(Plugin), "PuzzleDoorBefore", (Type[])null), new HarmonyMethod(typeof(Plugin), "PuzzleDoorAfter", (Type[])null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+			harmony.Patch(useDoor, prefix: new HarmonyMethod(typeof(Plugin), "PuzzleDoorBefore"), postfix: new HarmonyMethod(typeof(Plugin), "PuzzleDoorAfter"));
 			// Each puzzle row gives the location name in cell 1, the trigger type name in cell 2,
 			// the trigger method in cell 3 and the door prefab in cell 4.
 			foreach (string[] puzzleRow in puzzleRows)
@@ -151,21 +147,13 @@ public sealed partial class Plugin : BaseUnityPlugin
 				Type triggerType = AccessTools.TypeByName(puzzleRow[2]);
 				// OnSwitchUse takes (Switch, Humanoid, ItemData). Every other trigger method is
 				// looked up as (Humanoid, bool, bool).
-				Type[] parameters = ((!(puzzleRow[3] == "OnSwitchUse")) ? new Type[3]
-				{
-					typeof(Humanoid),
-					typeof(bool),
-					typeof(bool)
-				} : new Type[3]
-				{
-					typeof(Switch),
-					typeof(Humanoid),
-					typeof(ItemDrop.ItemData)
-				});
-				MethodInfo trigger = ((triggerType == null) ? null : AccessTools.DeclaredMethod(triggerType, puzzleRow[3], parameters, (Type[])null));
+				Type[] parameters = puzzleRow[3] != "OnSwitchUse"
+					? new[] { typeof(Humanoid), typeof(bool), typeof(bool) }
+					: new[] { typeof(Switch), typeof(Humanoid), typeof(ItemDrop.ItemData) };
+				MethodInfo trigger = triggerType == null ? null : AccessTools.DeclaredMethod(triggerType, puzzleRow[3], parameters);
 				if (trigger == null || trigger.ReturnType != typeof(bool))
 				{
-					((BaseUnityPlugin)this).Logger.LogWarning((object)("[ULC] PUZZLE_TRIGGER_UNAVAILABLE " + puzzleRow[2]));
+					Logger.LogWarning("[ULC] PUZZLE_TRIGGER_UNAVAILABLE " + puzzleRow[2]);
 					continue;
 				}
 				if (puzzleRow[3] == "Interact")
@@ -173,41 +161,41 @@ public sealed partial class Plugin : BaseUnityPlugin
 					// Interact triggers are wrapped so the offering attempt exists before the
 					// original runs and through the postfix, and the finalizer restores the outer
 					// attempt afterwards.
-					harmony.Patch((MethodBase)trigger, new HarmonyMethod(typeof(Plugin), "BeginOffering", (Type[])null), new HarmonyMethod(typeof(Plugin), "PuzzleTriggerObserved", (Type[])null), (HarmonyMethod)null, new HarmonyMethod(typeof(Plugin), "EndOffering", (Type[])null), (HarmonyMethod)null);
+					harmony.Patch(trigger, prefix: new HarmonyMethod(typeof(Plugin), "BeginOffering"), postfix: new HarmonyMethod(typeof(Plugin), "PuzzleTriggerObserved"), finalizer: new HarmonyMethod(typeof(Plugin), "EndOffering"));
 				}
 				else
 				{
-					harmony.Patch((MethodBase)trigger, (HarmonyMethod)null, new HarmonyMethod(typeof(Plugin), "PuzzleTriggerObserved", (Type[])null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+					harmony.Patch(trigger, postfix: new HarmonyMethod(typeof(Plugin), "PuzzleTriggerObserved"));
 				}
-				((BaseUnityPlugin)this).Logger.LogInfo((object)("[ULC] PUZZLE_TRIGGER_HOOK " + puzzleRow[2] + "." + puzzleRow[3]));
+				Logger.LogInfo("[ULC] PUZZLE_TRIGGER_HOOK " + puzzleRow[2] + "." + puzzleRow[3]);
 				if (puzzleRow[3] == "OnSwitchUse")
 				{
-					MethodInfo start = AccessTools.DeclaredMethod(triggerType, "Start", Type.EmptyTypes, (Type[])null);
+					MethodInfo start = AccessTools.DeclaredMethod(triggerType, "Start", Type.EmptyTypes);
 					if (start != null)
 					{
-						harmony.Patch((MethodBase)start, (HarmonyMethod)null, new HarmonyMethod(typeof(Plugin), "PuzzleLeverLoaded", (Type[])null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+						harmony.Patch(start, postfix: new HarmonyMethod(typeof(Plugin), "PuzzleLeverLoaded"));
 					}
 				}
-				if (!(puzzleRow[3] == "Interact"))
+				if (puzzleRow[3] != "Interact")
 				{
 					continue;
 				}
-				MethodInfo awake = AccessTools.DeclaredMethod(triggerType, "Awake", Type.EmptyTypes, (Type[])null);
+				MethodInfo awake = AccessTools.DeclaredMethod(triggerType, "Awake", Type.EmptyTypes);
 				if (awake != null)
 				{
-					harmony.Patch((MethodBase)awake, (HarmonyMethod)null, new HarmonyMethod(typeof(Plugin), "PuzzleAltarLoaded", (Type[])null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+					harmony.Patch(awake, postfix: new HarmonyMethod(typeof(Plugin), "PuzzleAltarLoaded"));
 				}
-				MethodInfo hoverText = AccessTools.DeclaredMethod(triggerType, "GetHoverText", Type.EmptyTypes, (Type[])null);
-				if (hoverText != null && !(hoverText.ReturnType != typeof(string)))
+				MethodInfo hoverText = AccessTools.DeclaredMethod(triggerType, "GetHoverText", Type.EmptyTypes);
+				if (hoverText != null && hoverText.ReturnType == typeof(string))
 				{
-					harmony.Patch((MethodBase)hoverText, (HarmonyMethod)null, new HarmonyMethod(typeof(Plugin), "PuzzleAltarHovered", (Type[])null), (HarmonyMethod)null, (HarmonyMethod)null, (HarmonyMethod)null);
+					harmony.Patch(hoverText, postfix: new HarmonyMethod(typeof(Plugin), "PuzzleAltarHovered"));
 				}
 			}
 			puzzleAuditReady = true;
 		}
 		catch (Exception ex)
 		{
-			((BaseUnityPlugin)this).Logger.LogWarning((object)("[ULC] PUZZLE_AUDIT_UNAVAILABLE " + ex.Message));
+			Logger.LogWarning("[ULC] PUZZLE_AUDIT_UNAVAILABLE " + ex.Message);
 		}
 	}
 
@@ -217,16 +205,16 @@ public sealed partial class Plugin : BaseUnityPlugin
 	/// </summary>
 	private string RegisteredPrefab(ZDO zdo)
 	{
-		if (zdo == null || (Object)(object)ZNetScene.instance == (Object)null)
+		if (zdo == null || ZNetScene.instance == null)
 		{
 			return null;
 		}
-		return ((Object)ZNetScene.instance.GetPrefab(zdo.GetPrefab()))?.name;
+		return ZNetScene.instance.GetPrefab(zdo.GetPrefab())?.name;
 	}
 
 	private ZDO PuzzleDoorZdo(Door door)
 	{
-		if (!((Object)(object)door == (Object)null))
+		if (door != null)
 		{
 			return (puzzleDoorView?.GetValue(door) as ZNetView)?.GetZDO();
 		}
@@ -241,7 +229,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 	{
 		__state = null;
 		Plugin instance = Instance;
-		if ((Object)(object)instance == (Object)null || !instance.PuzzleAuditActive)
+		if (instance == null || !instance.PuzzleAuditActive)
 		{
 			return;
 		}
@@ -249,21 +237,21 @@ public sealed partial class Plugin : BaseUnityPlugin
 		{
 			ZDO zdo = instance.PuzzleDoorZdo(__instance);
 			string prefab = instance.RegisteredPrefab(zdo);
-			if (prefab != null && instance.puzzleRows.Any((string[] r) => r[4] == prefab))
+			if (prefab != null && instance.puzzleRows.Any(r => r[4] == prefab))
 			{
 				__state = zdo.GetInt(instance.puzzleDoorStateKey, 0);
 			}
 		}
 		catch (Exception ex)
 		{
-			instance.Logger.LogWarning((object)("[ULC] PUZZLE_DOOR_AUDIT_FAILED " + ex.Message));
+			instance.Logger.LogWarning("[ULC] PUZZLE_DOOR_AUDIT_FAILED " + ex.Message);
 		}
 	}
 
 	private static void PuzzleDoorAfter(Door __instance, int? __state)
 	{
 		Plugin instance = Instance;
-		if ((Object)(object)instance == (Object)null || !__state.HasValue || !instance.PuzzleAuditActive)
+		if (instance == null || !__state.HasValue || !instance.PuzzleAuditActive)
 		{
 			return;
 		}
@@ -281,19 +269,19 @@ public sealed partial class Plugin : BaseUnityPlugin
 				}
 				// Logged for every tracked door use, whether or not it opened, so state changes
 				// can be followed.
-				instance.Logger.LogInfo((object)string.Format("[ULC] PUZZLE_DOOR_STATE world={0} id={1} prefab={2} pos={3} owner={4} persistent={5} before={6} after={7} opened={8}", instance.WorldId(), zdo.m_uid, instance.RegisteredPrefab(zdo), ExactPosition(((Component)__instance).transform.position), zdo.IsOwner(), zdo.Persistent, __state.Value, after, RewardPolicy.IsCatacombDoorOpening(__state.Value, after)));
+				instance.Logger.LogInfo(string.Format("[ULC] PUZZLE_DOOR_STATE world={0} id={1} prefab={2} pos={3} owner={4} persistent={5} before={6} after={7} opened={8}", instance.WorldId(), zdo.m_uid, instance.RegisteredPrefab(zdo), ExactPosition(__instance.transform.position), zdo.IsOwner(), zdo.Persistent, __state.Value, after, RewardPolicy.IsCatacombDoorOpening(__state.Value, after)));
 			}
 		}
 		catch (Exception ex)
 		{
-			instance.Logger.LogWarning((object)("[ULC] PUZZLE_DOOR_AUDIT_FAILED " + ex.Message));
+			instance.Logger.LogWarning("[ULC] PUZZLE_DOOR_AUDIT_FAILED " + ex.Message);
 		}
 	}
 
 	private static void PuzzleLeverLoaded(Component __instance)
 	{
 		Plugin instance = Instance;
-		if ((Object)(object)instance == (Object)null || !instance.PuzzleAuditActive || (Object)(object)__instance == (Object)null)
+		if (instance == null || !instance.PuzzleAuditActive || __instance == null)
 		{
 			return;
 		}
@@ -301,30 +289,30 @@ public sealed partial class Plugin : BaseUnityPlugin
 		{
 			Vector3 position = __instance.transform.position;
 			// The second out value from PlacedLocations is discarded here.
-			string[] locations = instance.PlacedLocations(position, out var incomplete, out var _);
-			instance.Logger.LogInfo((object)string.Format("[ULC] PUZZLE_LEVER_LOADED world={0} pos={1} name={2} locations={3} incomplete={4}", instance.WorldId(), ExactPosition(position), ((Object)__instance.gameObject).name, string.Join(",", locations), incomplete));
+			string[] locations = instance.PlacedLocations(position, out var incomplete, out _);
+			instance.Logger.LogInfo(string.Format("[ULC] PUZZLE_LEVER_LOADED world={0} pos={1} name={2} locations={3} incomplete={4}", instance.WorldId(), ExactPosition(position), __instance.gameObject.name, string.Join(",", locations), incomplete));
 		}
 		catch (Exception ex)
 		{
-			instance.Logger.LogWarning((object)("[ULC] PUZZLE_LEVER_AUDIT_FAILED " + ex.Message));
+			instance.Logger.LogWarning("[ULC] PUZZLE_LEVER_AUDIT_FAILED " + ex.Message);
 		}
 	}
 
 	private static void PuzzleAltarLoaded(Component __instance)
 	{
 		Plugin instance = Instance;
-		if ((Object)(object)instance == (Object)null || !instance.PuzzleAuditActive || (Object)(object)__instance == (Object)null)
+		if (instance == null || !instance.PuzzleAuditActive || __instance == null)
 		{
 			return;
 		}
 		try
 		{
-			GameObject offering = AccessTools.Field(((object)__instance).GetType(), "offeringItem")?.GetValue(__instance) as GameObject;
-			instance.Logger.LogInfo((object)("[ULC] PUZZLE_ALTAR_LOADED world=" + instance.WorldId() + " pos=" + ExactPosition(__instance.transform.position) + " altar=" + ((Object)__instance.gameObject).name + " offeringPrefab=" + (((Object)offering)?.name ?? "none")));
+			GameObject offering = AccessTools.Field(__instance.GetType(), "offeringItem")?.GetValue(__instance) as GameObject;
+			instance.Logger.LogInfo("[ULC] PUZZLE_ALTAR_LOADED world=" + instance.WorldId() + " pos=" + ExactPosition(__instance.transform.position) + " altar=" + __instance.gameObject.name + " offeringPrefab=" + (offering?.name ?? "none"));
 		}
 		catch (Exception ex)
 		{
-			instance.Logger.LogWarning((object)("[ULC] PUZZLE_ALTAR_AUDIT_FAILED " + ex.Message));
+			instance.Logger.LogWarning("[ULC] PUZZLE_ALTAR_AUDIT_FAILED " + ex.Message);
 		}
 	}
 
@@ -335,7 +323,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 	private static void PuzzleAltarHovered(Component __instance)
 	{
 		Plugin instance = Instance;
-		if ((Object)(object)instance == (Object)null || !instance.PuzzleAuditActive || (Object)(object)__instance == (Object)null)
+		if (instance == null || !instance.PuzzleAuditActive || __instance == null)
 		{
 			return;
 		}
@@ -347,14 +335,14 @@ public sealed partial class Plugin : BaseUnityPlugin
 		}
 		try
 		{
-			Door door = AccessTools.Field(((object)__instance).GetType(), "targetDoor")?.GetValue(__instance) as Door;
+			Door door = AccessTools.Field(__instance.GetType(), "targetDoor")?.GetValue(__instance) as Door;
 			ZDO doorZdo = instance.PuzzleDoorZdo(door);
-			instance.Logger.LogInfo((object)string.Format("[ULC] PUZZLE_AREA world={0} altarPos={1} doorId={2} doorPos={3}", world, ExactPosition(position), doorZdo?.m_uid.ToString() ?? "missing", ((Object)(object)door == (Object)null) ? "missing" : ExactPosition(((Component)door).transform.position)));
+			instance.Logger.LogInfo(string.Format("[ULC] PUZZLE_AREA world={0} altarPos={1} doorId={2} doorPos={3}", world, ExactPosition(position), doorZdo?.m_uid.ToString() ?? "missing", (door == null) ? "missing" : ExactPosition(door.transform.position)));
 			int loaded = 0;
 			Container[] containers = Object.FindObjectsByType<Container>(FindObjectsSortMode.None);
 			foreach (Container chest in containers)
 			{
-				Vector3 chestPosition = ((Component)chest).transform.position;
+				Vector3 chestPosition = chest.transform.position;
 				// sqrMagnitude above 10000 means more than 100 units away. A chest 60 units off
 				// gives 3600 and is logged.
 				if (!((chestPosition - position).sqrMagnitude > 10000f))
@@ -365,16 +353,16 @@ public sealed partial class Plugin : BaseUnityPlugin
 					if (prefab != null && !prefab.StartsWith("piece_", StringComparison.OrdinalIgnoreCase))
 					{
 						string[] rooms = instance.ObserveRooms(chest, out var room, null);
-						instance.Logger.LogInfo((object)string.Format("[ULC] PUZZLE_AREA_CHEST world={0} id={1} prefab={2} pos={3} parentRoom={4} rooms={5}", world, chestZdo.m_uid, prefab, ExactPosition(chestPosition), room ?? "none", string.Join(",", rooms)));
+						instance.Logger.LogInfo(string.Format("[ULC] PUZZLE_AREA_CHEST world={0} id={1} prefab={2} pos={3} parentRoom={4} rooms={5}", world, chestZdo.m_uid, prefab, ExactPosition(chestPosition), room ?? "none", string.Join(",", rooms)));
 						loaded++;
 					}
 				}
 			}
-			instance.Logger.LogInfo((object)string.Format("[ULC] PUZZLE_AREA_END world={0} altarPos={1} loadedContainers={2}", world, ExactPosition(position), loaded));
+			instance.Logger.LogInfo(string.Format("[ULC] PUZZLE_AREA_END world={0} altarPos={1} loadedContainers={2}", world, ExactPosition(position), loaded));
 		}
 		catch (Exception ex)
 		{
-			instance.Logger.LogWarning((object)("[ULC] PUZZLE_AREA_FAILED " + ex.Message));
+			instance.Logger.LogWarning("[ULC] PUZZLE_AREA_FAILED " + ex.Message);
 		}
 	}
 
@@ -412,11 +400,11 @@ public sealed partial class Plugin : BaseUnityPlugin
 			return;
 		}
 		List<ZDO> candidates = new List<ZDO>();
-		Object[] rooms = ((roomType == null) ? Array.Empty<Object>() : Object.FindObjectsByType(roomType, FindObjectsSortMode.None));
+		Object[] rooms = roomType == null ? Array.Empty<Object>() : Object.FindObjectsByType(roomType, FindObjectsSortMode.None);
 		Container[] containers = Object.FindObjectsByType<Container>(FindObjectsSortMode.None);
 		foreach (Container chest in containers)
 		{
-			Vector3 chestPosition = ((Component)chest).transform.position;
+			Vector3 chestPosition = chest.transform.position;
 			// Candidates lie at least 4 units below the altar and in its zone. A chest at y=10
 			// under an altar at y=15 qualifies, but one at y=12 does not.
 			if (position.y - chestPosition.y >= 4f && zone.Equals(ZoneSystem.GetZone(chestPosition)))
@@ -425,13 +413,13 @@ public sealed partial class Plugin : BaseUnityPlugin
 				string parentRoom;
 				// A null chest ZDO gives a null prefab, which fails the comparison first, so
 				// Persistent is never read on null.
-				if (!(RegisteredPrefab(chestZdo) != RewardPolicy.CatacombT4Rule[4]) && chestZdo.Persistent && RewardPolicy.IsCatacombChestRoom(ObserveRooms(chest, out parentRoom, rooms), parentRoom) && !candidates.Contains(chestZdo))
+				if (RegisteredPrefab(chestZdo) == RewardPolicy.CatacombT4Rule[4] && chestZdo.Persistent && RewardPolicy.IsCatacombChestRoom(ObserveRooms(chest, out parentRoom, rooms), parentRoom) && !candidates.Contains(chestZdo))
 				{
 					candidates.Add(chestZdo);
 				}
 			}
 		}
-		ZDO[] unlocked = candidates.Where((ZDO x) => x.GetInt(CatacombChestUnlocked, 0) == 1).ToArray();
+		ZDO[] unlocked = candidates.Where(x => x.GetInt(CatacombChestUnlocked, 0) == 1).ToArray();
 		// If chests are already unlocked, nothing new is chosen. The door is marked bound only
 		// when exactly one is unlocked.
 		if (unlocked.Length != 0)
@@ -440,15 +428,15 @@ public sealed partial class Plugin : BaseUnityPlugin
 			{
 				doorZdo.Set(CatacombDoorBound, 1);
 			}
-			((BaseUnityPlugin)this).Logger.LogInfo((object)string.Format("[ULC] CATACOMB_T4_EXISTING world={0} door={1} selectedCount={2}", WorldId(), doorZdo.m_uid, unlocked.Length));
+			Logger.LogInfo(string.Format("[ULC] CATACOMB_T4_EXISTING world={0} door={1} selectedCount={2}", WorldId(), doorZdo.m_uid, unlocked.Length));
 			return;
 		}
 		// Done chests are removed only after the unlocked check. With 3 matches and 1 done,
 		// Next(2) picks index 0 or 1 of the rest.
-		candidates.RemoveAll((ZDO x) => x.GetInt(ChestDone, 0) != 0);
+		candidates.RemoveAll(x => x.GetInt(ChestDone, 0) != 0);
 		if (candidates.Count == 0)
 		{
-			((BaseUnityPlugin)this).Logger.LogInfo((object)string.Format("[ULC] CATACOMB_T4_UNRESOLVED world={0} door={1} matches={2}", WorldId(), doorZdo.m_uid, candidates.Count));
+			Logger.LogInfo(string.Format("[ULC] CATACOMB_T4_UNRESOLVED world={0} door={1} matches={2}", WorldId(), doorZdo.m_uid, candidates.Count));
 			return;
 		}
 		ZDO selected = candidates[CatacombSelectionRandom.Next(candidates.Count)];
@@ -458,11 +446,11 @@ public sealed partial class Plugin : BaseUnityPlugin
 		selected.Set(CatacombChestUnlocked, 1);
 		// On a client with a known server peer, the door ZDO is pushed to the server right away so
 		// the server sees the selection.
-		if ((Object)(object)chestSession != (Object)null && !chestSession.IsServer() && ServerPeerId() != 0)
+		if (chestSession != null && !chestSession.IsServer() && ServerPeerId() != 0)
 		{
 			ZDOMan.instance.ForceSendZDO(ServerPeerId(), doorZdo.m_uid);
 		}
-		((BaseUnityPlugin)this).Logger.LogInfo((object)string.Format("[ULC] CATACOMB_T4_UNLOCKED world={0} door={1} chest={2} pos={3} candidates={4} candidateIds={5}", WorldId(), doorZdo.m_uid, selected.m_uid, ExactPosition(selected.GetPosition()), candidates.Count, string.Join(",", candidates.Select((ZDO x) => x.m_uid))));
+		Logger.LogInfo(string.Format("[ULC] CATACOMB_T4_UNLOCKED world={0} door={1} chest={2} pos={3} candidates={4} candidateIds={5}", WorldId(), doorZdo.m_uid, selected.m_uid, ExactPosition(selected.GetPosition()), candidates.Count, string.Join(",", candidates.Select(x => x.m_uid))));
 	}
 
 	/// <summary>
@@ -472,7 +460,7 @@ public sealed partial class Plugin : BaseUnityPlugin
 	/// </summary>
 	private bool IsSelectedCatacombChest(ZDO chest)
 	{
-		if ((Object)(object)chestSession == (Object)null || !chestSession.IsServer() || ZDOMan.instance == null)
+		if (chestSession == null || !chestSession.IsServer() || ZDOMan.instance == null)
 		{
 			return false;
 		}
@@ -480,11 +468,11 @@ public sealed partial class Plugin : BaseUnityPlugin
 		ZDOMan.instance.FindSectorObjects(chest.GetSector(), DungeonLookupDistance, list, new List<ZDO>());
 		Vector3 position = chest.GetPosition();
 		string id = chest.m_uid.ToString();
-		int doorPrefab = StringExtensionMethods.GetStableHashCode("CD_kit_secretdoor");
-		int generatorPrefab = StringExtensionMethods.GetStableHashCode("DG_CatacombDungeon");
+		int doorPrefab = "CD_kit_secretdoor".GetStableHashCode();
+		int generatorPrefab = "DG_CatacombDungeon".GetStableHashCode();
 		// Prefabs are compared by stable hash code because ZDOs store prefab hashes, not names.
-		ZDO[] doors = list.Where((ZDO zdo) => zdo.Persistent && zdo.GetPrefab() == doorPrefab && zdo.GetSector().Equals(chest.GetSector()) && zdo.GetPosition().y - position.y >= 3f && zdo.GetString(CatacombDoorSelection, "") == id).ToArray();
-		return doors.Length == 1 && list.Count((ZDO zdo) => zdo.GetPrefab() == generatorPrefab && zdo.GetSector().Equals(doors[0].GetSector()) && Math.Abs(zdo.GetPosition().y - doors[0].GetPosition().y) < 24f) == 1;
+		ZDO[] doors = list.Where(zdo => zdo.Persistent && zdo.GetPrefab() == doorPrefab && zdo.GetSector().Equals(chest.GetSector()) && zdo.GetPosition().y - position.y >= 3f && zdo.GetString(CatacombDoorSelection, "") == id).ToArray();
+		return doors.Length == 1 && list.Count(zdo => zdo.GetPrefab() == generatorPrefab && zdo.GetSector().Equals(doors[0].GetSector()) && Math.Abs(zdo.GetPosition().y - doors[0].GetPosition().y) < 24f) == 1;
 	}
 
 	/// <summary>
@@ -494,26 +482,26 @@ public sealed partial class Plugin : BaseUnityPlugin
 	private static void PuzzleTriggerObserved(Component __instance, bool __result)
 	{
 		Plugin instance = Instance;
-		if ((Object)(object)instance == (Object)null || !instance.PuzzleAuditActive || (Object)(object)__instance == (Object)null)
+		if (instance == null || !instance.PuzzleAuditActive || __instance == null)
 		{
 			return;
 		}
 		try
 		{
-			Type type = ((object)__instance).GetType();
+			Type type = __instance.GetType();
 			Door door = AccessTools.Field(type, "targetDoor")?.GetValue(__instance) as Door;
 			ZDO doorZdo = instance.PuzzleDoorZdo(door);
-			string doorPosition = (((Object)(object)door == (Object)null) ? "missing" : ExactPosition(((Component)door).transform.position));
+			string doorPosition = door == null ? "missing" : ExactPosition(door.transform.position);
 			GameObject offering = AccessTools.Field(type, "offeringItem")?.GetValue(__instance) as GameObject;
 			List<ItemStand> stands = AccessTools.Field(type, "itemStands")?.GetValue(__instance) as List<ItemStand>;
-			string attached = ((stands == null) ? "unknown" : string.Join(",", stands.Select((ItemStand stand) => ((Object)(object)stand == (Object)null) ? "missing" : stand.GetAttachedItem().ToString())));
-			instance.Logger.LogInfo((object)string.Format("[ULC] PUZZLE_TRIGGER world={0} type={1} triggerPos={2} accepted={3} offeringPrefab={4} standCount={5} attachedHashesAfter={6} door={7} doorId={8} doorPos={9}", instance.WorldId(), type.FullName, ExactPosition(__instance.transform.position), __result, ((Object)offering)?.name ?? "none", stands?.Count ?? 0, attached, instance.RegisteredPrefab(doorZdo) ?? "missing", doorZdo?.m_uid.ToString() ?? "missing", doorPosition));
+			string attached = stands == null ? "unknown" : string.Join(",", stands.Select(stand => stand == null ? "missing" : stand.GetAttachedItem().ToString()));
+			instance.Logger.LogInfo(string.Format("[ULC] PUZZLE_TRIGGER world={0} type={1} triggerPos={2} accepted={3} offeringPrefab={4} standCount={5} attachedHashesAfter={6} door={7} doorId={8} doorPos={9}", instance.WorldId(), type.FullName, ExactPosition(__instance.transform.position), __result, offering?.name ?? "none", stands?.Count ?? 0, attached, instance.RegisteredPrefab(doorZdo) ?? "missing", doorZdo?.m_uid.ToString() ?? "missing", doorPosition));
 			// The offering attempt is still current here, between the door postfix and EndOffering.
 			instance.UnlockCatacombReward(__instance, doorZdo);
 		}
 		catch (Exception ex)
 		{
-			instance.Logger.LogWarning((object)("[ULC] PUZZLE_TRIGGER_AUDIT_FAILED " + ex.Message));
+			instance.Logger.LogWarning("[ULC] PUZZLE_TRIGGER_AUDIT_FAILED " + ex.Message);
 		}
 	}
 
@@ -531,22 +519,22 @@ public sealed partial class Plugin : BaseUnityPlugin
 				string prefab = RegisteredPrefab(zdo);
 				if (prefab != null && !prefab.StartsWith("piece_", StringComparison.OrdinalIgnoreCase))
 				{
-					Vector3 position = ((Component)chest).transform.position;
-					string[] locations = PlacedLocations(position, out var incomplete, out var _);
+					Vector3 position = chest.transform.position;
+					string[] locations = PlacedLocations(position, out var incomplete, out _);
 					// Location names match cell 1 ignoring case, and the row value cd_exterior
 					// also matches the exact placed name CD_Exterior1.
-					bool isPuzzle = puzzleRows.Any((string[] r) => locations.Any((string location) => string.Equals(location, r[1], StringComparison.OrdinalIgnoreCase) || (r[1] == "cd_exterior" && location == "CD_Exterior1")));
-					bool isDungeon = locations.Any((string location) => location == "MountainCave02" || location == "Hildir_plainsfortress");
+					bool isPuzzle = puzzleRows.Any(r => locations.Any(location => string.Equals(location, r[1], StringComparison.OrdinalIgnoreCase) || (r[1] == "cd_exterior" && location == "CD_Exterior1")));
+					bool isDungeon = locations.Any(location => location == "MountainCave02" || location == "Hildir_plainsfortress");
 					if (isPuzzle || isDungeon)
 					{
 						string[] rooms = ObserveRooms(chest, out var room, null);
-						((BaseUnityPlugin)this).Logger.LogInfo((object)string.Format("[ULC] {0} world={1} id={2} prefab={3} pos={4} locations={5} incomplete={6} parentRoom={7} rooms={8} {9}", isPuzzle ? "PUZZLE_CHEST_CANDIDATE" : "DUNGEON_CHEST_CANDIDATE", WorldId(), zdo.m_uid, prefab, ExactPosition(position), string.Join(",", locations), incomplete, room ?? "none", string.Join(",", rooms), ChestState(zdo)));
+						Logger.LogInfo(string.Format("[ULC] {0} world={1} id={2} prefab={3} pos={4} locations={5} incomplete={6} parentRoom={7} rooms={8} {9}", isPuzzle ? "PUZZLE_CHEST_CANDIDATE" : "DUNGEON_CHEST_CANDIDATE", WorldId(), zdo.m_uid, prefab, ExactPosition(position), string.Join(",", locations), incomplete, room ?? "none", string.Join(",", rooms), ChestState(zdo)));
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				((BaseUnityPlugin)this).Logger.LogWarning((object)("[ULC] PUZZLE_CHEST_AUDIT_FAILED " + ex.Message));
+				Logger.LogWarning("[ULC] PUZZLE_CHEST_AUDIT_FAILED " + ex.Message);
 			}
 		}
 	}
