@@ -74,7 +74,7 @@ namespace UniqueLootControl
             ItemDrop.ItemData __0, UITooltip __1) {
             int grade = GetEquipmentGrade(__0);
             if (grade == 0 || __1 == null) { return; }
-            bool legendary = grade == 2;
+            bool legendary = grade == Plugin.LegendaryVisual;
             string color = legendary ? "#F5C96A" : "#CC9AF8",
                 label = legendary ? "전설" : "유니크";
             __1.Set("<color=" + color + ">" + __1.m_topic + "</color>",
@@ -101,7 +101,7 @@ namespace UniqueLootControl
                     continue;
                 }
                 var layer = GradeLayers.GetValue(element, CreateGradeLayer);
-                layer.color = grade == 2 ? Plugin.LegendaryLootColor : Plugin.UniqueLootColor;
+                layer.color = grade == Plugin.LegendaryVisual ? Plugin.LegendaryLootColor : Plugin.UniqueLootColor;
                 layer.enabled = true;
             }
         }

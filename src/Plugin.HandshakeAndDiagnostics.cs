@@ -360,8 +360,8 @@ namespace UniqueLootControl {
         // Returns 0 ordinary, 1 rule-listed, 2 legendary.
         internal int GradeForPrefab(string prefab) => string.IsNullOrEmpty(prefab) || prefab == "AbsolcaliburExpired" ? 0
             : prefab == "AbsolcaliburRestored" || prefab == "Absolcalibur" || prefab == "CultivationGuide" || prefab == "UniqueWeapons_Katana003"
-                || prefab == DeathSentencePrefab || prefab == "UniqueWeapons_Yongrin" || prefab == "UniqueWeapons_Boundary" || legendaryPool != null && Array.IndexOf(legendaryPool, prefab) >= 0 ? 2
-            : rules != null && rules.Items.ContainsKey(prefab) ? 1 : 0;
+                || prefab == DeathSentencePrefab || prefab == "UniqueWeapons_Yongrin" || prefab == "UniqueWeapons_Boundary" || legendaryPool != null && Array.IndexOf(legendaryPool, prefab) >= 0 ? LegendaryVisual
+            : rules != null && rules.Items.ContainsKey(prefab) ? UniqueVisual : 0;
 
         /// <summary>
         /// Installs three postfixes. There is no try here, so a failed patch throws to the caller.

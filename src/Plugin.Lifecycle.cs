@@ -80,7 +80,7 @@ namespace UniqueLootControl
                 audio.maxDistance = 40f; audio.rolloffMode = AudioRolloffMode.Linear;
                 // Grade 2 plays lower and louder (0.85 pitch, 0.9 volume), grade 1 higher and
                 // quieter (1.1, 0.65).
-                audio.pitch = grade == 2 ? 0.85f : 1.1f; audio.volume = grade == 2 ? 0.9f : 0.65f;
+                audio.pitch = grade == LegendaryVisual ? 0.85f : 1.1f; audio.volume = grade == LegendaryVisual ? 0.9f : 0.65f;
                 audio.Play();
                 // Lifetime is the clip length adjusted for pitch, plus a margin: a 2 s clip at
                 // pitch 0.85 lasts about 2.35 s, so the object is destroyed after about 2.55 s.
@@ -143,8 +143,8 @@ namespace UniqueLootControl
             // locally.
             if (parent != null) beam.transform.localPosition = Vector3.zero;
             // Legendary beams are scaled up by 1.4; unique beams keep the prefab scale.
-            beam.transform.localScale *= grade == 2 ? 1.4f : 1.0f;
-            var color = grade == 2 ? LegendaryLootColor : UniqueLootColor;
+            beam.transform.localScale *= grade == LegendaryVisual ? 1.4f : 1.0f;
+            var color = grade == LegendaryVisual ? LegendaryLootColor : UniqueLootColor;
             foreach (var system in beam.GetComponentsInChildren<ParticleSystem>(true))
             {
                 // Stopping and clearing first means no particles keep the prefab's color. Looping
@@ -156,7 +156,7 @@ namespace UniqueLootControl
             foreach (var light in beam.GetComponentsInChildren<Light>(true)) light.color = color;
             // Only unparented beams are timed (4 s legendary, 2.5 s unique); parented beams are
             // destroyed along with their drop.
-            if (parent == null) Object.Destroy(beam, grade == 2 ? 4.0f : 2.5f);
+            if (parent == null) Object.Destroy(beam, grade == LegendaryVisual ? 4.0f : 2.5f);
             if (!beamSourceLogged) { beamSourceLogged = true; Logger.LogInfo("[ULC] LOOT_BEAM prefab=" + prefab.name); }
         }
 
@@ -175,7 +175,7 @@ namespace UniqueLootControl
         /// Grade 1 is drawn with UniqueLootColor and grade 2 with LegendaryLootColor; all other
         /// grades get no presentation.
         /// </summary>
-        private static bool IsLootGrade(int grade) => grade == 1 || grade == 2;
+        private static bool IsLootGrade(int grade) => grade == UniqueVisual || grade == LegendaryVisual;
 
         /// <summary>
         /// Empty when there is no local player or it has no drop effects. Entries without a prefab
@@ -218,7 +218,7 @@ namespace UniqueLootControl
                 {
                     var data2 = CloneMaterial(reward); if (data2 == null) continue;
                     // Separate rewards must not occupy one spawn point.
-                    var offset = reward == "ULC_LegendaryAura" ? Vector3.right * 0.35f : Vector3.left * 0.35f;
+                    var offset = reward == MaterialRolls.AuraPrefab ? Vector3.right * 0.35f : Vector3.left * 0.35f;
                     // vanillaDrop is invoked by reflection with item data, amount 1, position and
                     // rotation. The result is cast to ItemDrop and checked below.
                     var spawned = vanillaDrop.Invoke(null, new object[] { data2, 1, character.transform.position + Vector3.up * 0.5f + offset, Quaternion.identity }) as ItemDrop;
@@ -277,7 +277,7 @@ namespace UniqueLootControl
         private static IEnumerable<string> MaterialWinners(string biome, MaterialRolls rolls)
         {
             if (rolls.EssenceWon) yield return MaterialRolls.EssencePrefab(biome);
-            if (rolls.AuraWon) yield return "ULC_LegendaryAura";
+            if (rolls.AuraWon) yield return MaterialRolls.AuraPrefab;
         }
 
         /// <summary>

@@ -672,7 +672,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                         double dx = x - pos.x, dy = y - pos.y, dz = z - pos.z;
                         // Squared distance against 0.0225: an offset of (0.1, 0.1, 0) gives 0.02,
                         // a hit; (0.1, 0.1, 0.1) gives 0.03, a miss.
-                        if (parts[0] == prefab && dx * dx + dy * dy + dz * dz <= 0.15 * 0.15)
+                        if (parts[0] == prefab && dx * dx + dy * dy + dz * dz <= LedgerTolerance * LedgerTolerance)
                         {
                             hit = true;
                         }
@@ -900,7 +900,7 @@ public sealed partial class Plugin : BaseUnityPlugin
                     Data = probe,
                     Request = retained.Request,
                     Wrote = true,
-                    Deadline = Time.unscaledTime + 6f,
+                    Deadline = Time.unscaledTime + OpenBudget,
                 };
                 return true;
             }
@@ -925,7 +925,7 @@ public sealed partial class Plugin : BaseUnityPlugin
             Chest = chest,
             Data = probe,
             Request = ++nextChestRequest,
-            Deadline = Time.unscaledTime + 6f,
+            Deadline = Time.unscaledTime + OpenBudget,
         };
         Logger.LogInfo(
             $"[ULC] CHEST_NET_OPEN id={probe.m_uid} owner={view.IsOwner()} "

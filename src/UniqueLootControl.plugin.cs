@@ -385,7 +385,7 @@ namespace UniqueLootControl
             if (length < 1) yield break;
             // Legacy counts outside 1 to 512 yield nothing, so a corrupt count cannot drive a huge
             // loop.
-            if (length > 512) yield break;
+            if (length > SavedChestRooms.MaxRooms) yield break;
             for (int i = 0; i < length; i++)
             {
                 // Invariant formatting keeps the key text "room0", "room1", ... the same under any
