@@ -57,9 +57,9 @@ namespace UniqueLootControl
             "forestcrypt_new_Burialchamber04"
         }.ToDictionary(name => name.GetStableHashCode(),
             name => name);
-        private readonly Dictionary<int, (string Prefab, Vector3 LocalPosition)>
+        private readonly Dictionary<int, (string Name, Vector3 Size)>
             savedRoomTemplates =
-                new Dictionary<int, (string Prefab, Vector3 LocalPosition)>();
+                new Dictionary<int, (string Name, Vector3 Size)>();
         private readonly Dictionary<string, FieldInfo> contextFields =
             new Dictionary<string, FieldInfo>();
         private readonly Dictionary<string, PropertyInfo> contextProperties =

@@ -216,12 +216,12 @@ namespace UniqueLootControl
             {
                 try
                 {
-                    var data2 = CloneMaterial(reward); if (data2 == null) continue;
+                    var material = CloneMaterial(reward); if (material == null) continue;
                     // Separate rewards must not occupy one spawn point.
                     var offset = reward == MaterialRolls.AuraPrefab ? Vector3.right * 0.35f : Vector3.left * 0.35f;
                     // vanillaDrop is invoked by reflection with item data, amount 1, position and
                     // rotation. The result is cast to ItemDrop and checked below.
-                    var spawned = vanillaDrop.Invoke(null, new object[] { data2, 1, character.transform.position + Vector3.up * 0.5f + offset, Quaternion.identity }) as ItemDrop;
+                    var spawned = vanillaDrop.Invoke(null, new object[] { material, 1, character.transform.position + Vector3.up * 0.5f + offset, Quaternion.identity }) as ItemDrop;
                     var view = spawned == null ? null : spawned.GetComponent<ZNetView>();
                     // A payout counts as verified only if the spawned drop is networked, locally
                     // owned, has a ZDO and holds a stack of exactly 1; otherwise it is logged as

@@ -88,16 +88,16 @@ namespace UniqueLootControl
             // Exactly two matching Instantiate<GameObject>(GameObject, Vector3, Quaternion) calls
             // are expected. Any other count leaves the method unpatched and clears splitHookReady,
             // which keeps LiveReady false.
-            if(matches.Count!=2){ splitHookReadyStatic(false); return code; }
+            if(matches.Count!=2){ SetSplitHookReady(false); return code; }
             // InstantiateSplitChild has the same parameter list and return type as the replaced
             // call, so swapping the operand and emitting a plain static Call keeps the stack
             // balanced. Only the first of the two matches is redirected.
             code[matches[0]].opcode=OpCodes.Call;
             code[matches[0]].operand=AccessTools.Method(typeof(Plugin),nameof(InstantiateSplitChild));
-            splitHookReadyStatic(true);
+            SetSplitHookReady(true);
             return code;
         }
-        private static void splitHookReadyStatic(bool value){ if(Instance!=null) Instance.splitHookReady=value; }
+        private static void SetSplitHookReady(bool value){ if(Instance!=null) Instance.splitHookReady=value; }
         /// <summary>
         /// Builds the copy exactly as the replaced call would and then excludes it. A marking
         /// failure still returns the object but sets provenanceFault, which locks all payouts.
@@ -220,8 +220,8 @@ namespace UniqueLootControl
             Logger.LogInfo(FormattableString.Invariant($"[ULC] LEGENDARY_ROLL id={data.m_uid} biome={biome} stars={stars} affixed={affixed} chance={chance}% roll={roll:R} choice={selected??"none"}"));
             if(selected==null) return;
             GameObject prefab=ZNetScene.instance.GetPrefab(selected);
-            var data2=prefab.GetComponent<ItemDrop>().m_itemData.Clone(); data2.m_dropPrefab=prefab; data2.m_stack=1; data2.m_quality=1;
-            ItemDrop item=vanillaDrop.Invoke(null,new object[]{data2,1,character.transform.position+Vector3.up*0.5f,Quaternion.identity}) as ItemDrop;
+            var rewardData=prefab.GetComponent<ItemDrop>().m_itemData.Clone(); rewardData.m_dropPrefab=prefab; rewardData.m_stack=1; rewardData.m_quality=1;
+            ItemDrop item=vanillaDrop.Invoke(null,new object[]{rewardData,1,character.transform.position+Vector3.up*0.5f,Quaternion.identity}) as ItemDrop;
             // A drop that is missing, not owned or lacks a ZDO throws. EvaluateDeath catches this
             // and logs LEGENDARY_FAILED.
             var view=item==null?null:item.GetComponent<ZNetView>(); if(view==null||!view.IsOwner()||view.GetZDO()==null) throw new InvalidOperationException("Legendary reward could not be verified: "+selected);
@@ -260,14 +260,14 @@ namespace UniqueLootControl
             string originalPrefab = bossSourcePrefab == null ? PrefabName(c) : bossSourcePrefab.name;
             // A boss-table hit requires a registered prefab and supplies the biome in place of a
             // creature rule.
-            bool treasureTripleBoss=bossSourcePrefab!=null && RewardPolicy.BossRewardBiomes.TryGetValue(originalPrefab, out string treasureBiome);
-            if (c.IsBoss() && !treasureTripleBoss) { return; }
+            bool listedBoss=bossSourcePrefab!=null && RewardPolicy.BossRewardBiomes.TryGetValue(originalPrefab, out string bossBiome);
+            if (c.IsBoss() && !listedBoss) { return; }
 
             CreatureRule monster=null;
             rules.CreaturesByPrefab.TryGetValue(originalPrefab, out monster);
             // Non-boss creatures need an enabled rule whose Threat is not "D".
-            if(!treasureTripleBoss && (monster==null || !monster.Enabled || monster.Threat=="D")) return;
-            string biome = treasureTripleBoss ? RewardPolicy.BossRewardBiomes[originalPrefab] : monster.Biome;
+            if(!listedBoss && (monster==null || !monster.Enabled || monster.Threat=="D")) return;
+            string biome = listedBoss ? RewardPolicy.BossRewardBiomes[originalPrefab] : monster.Biome;
             // Ocean creatures pay nothing until the configured global key is set. An empty or
             // blank key disables this gate.
             if(biome=="Ocean" && !string.IsNullOrWhiteSpace(oceanGate.Value) && (ZoneSystem.instance==null || !ZoneSystem.instance.GetGlobalKey(oceanGate.Value))) return;
@@ -279,22 +279,22 @@ namespace UniqueLootControl
             string infusion = "None", effect = "None";
             // Infusion and effect are only read for starred non-boss creatures. A null result is
             // treated as "None".
-            if (!treasureTripleBoss) { if (stars >= 1) { infusion = infusionMethod.Invoke(null, new object[] { c })?.ToString() ?? "None"; effect = effectMethod.Invoke(null, new object[] { c })?.ToString() ?? "None"; }
+            if (!listedBoss) { if (stars >= 1) { infusion = infusionMethod.Invoke(null, new object[] { c })?.ToString() ?? "None"; effect = effectMethod.Invoke(null, new object[] { c })?.ToString() ?? "None"; }
             // Any value outside these known names stops the unique roll, and the legendary roll,
             // for this creature.
             if (!new[]{"None","Fire","Frost","Lightning","Poison","Spirit","Chaos"}.Contains(infusion) || !new[]{"None","Quick","Aggressive","Regenerating","Curious","Splitting","Armored"}.Contains(effect)) { Logger.LogWarning("[ULC] Unknown CLLC enum; no payout"); return; } }
 
-            Decision decision = treasureTripleBoss ? RewardPolicy.BossDecision(rules, biome) : RewardPolicy.MonsterDecision(rules, originalPrefab, stars, infusion, effect);
+            Decision decision = listedBoss ? RewardPolicy.BossDecision(rules, biome) : RewardPolicy.MonsterDecision(rules, originalPrefab, stars, infusion, effect);
             // Provenance is required only for rules that ask for it, unless a config override
             // accepts it. Draugr_Elite has its own switch.
-            bool confirmedSeasonal = treasureTripleBoss || !monster.NeedsProvenance || allowProvenanceUnverified.Value || (originalPrefab == "Draugr_Elite" && allowVerifiedDraugr.Value);
-            bool liveReady=LiveReady() && bossSourcePrefab!=null && confirmedSeasonal;
+            bool provenanceConfirmed = listedBoss || !monster.NeedsProvenance || allowProvenanceUnverified.Value || (originalPrefab == "Draugr_Elite" && allowVerifiedDraugr.Value);
+            bool liveReady=LiveReady() && bossSourcePrefab!=null && provenanceConfirmed;
             // Material and legendary evaluation run before the unique chance check and are each
             // isolated. A failure in either is logged and the unique roll still happens.
-            if(!treasureTripleBoss && liveReady)
+            if(!listedBoss && liveReady)
             {
                 bool affixed=infusion!="None"||effect!="None";
-                try{EvaluateMonsterMaterials(c,d,monster,stars,affixed);}catch(Exception losMaterial){Logger.LogWarning("[ULC] MONSTER_MATERIAL_FAILED "+losMaterial.Message);}
+                try{EvaluateMonsterMaterials(c,d,monster,stars,affixed);}catch(Exception material){Logger.LogWarning("[ULC] MONSTER_MATERIAL_FAILED "+material.Message);}
                 try{EvaluateLegendary(c,d,biome,stars,affixed);}catch(Exception legendary){Logger.LogWarning("[ULC] LEGENDARY_FAILED "+legendary.Message);}
             }
             if(decision.Chance<=0) return;
@@ -309,13 +309,13 @@ namespace UniqueLootControl
 
             // All three random numbers are drawn every time, so the sequence consumed per roll is
             // the same whatever Select uses.
-            double chance = Rng.NextDouble(), themeRoll = Rng.NextDouble(), fixedRoll = Rng.NextDouble();
-            string selected = decision.Select(chance, themeRoll, fixedRoll);
-            if (traceDeath.Value) Logger.LogInfo(System.FormattableString.Invariant($"[ULC] RNG roll={chance:R} themeRoll={themeRoll:R} itemRoll={fixedRoll:R} themePool={string.Join(",",decision.ThemePool)} randomPool={string.Join(",",decision.RandomPool)}"));
-            Logger.LogInfo($"[ULC] {(liveReady?"ROLL":"AUDIT")} {biome}/{originalPrefab} locationIndependent=true stars={stars} threat={(treasureTripleBoss?"boss":monster.Threat)} infusion={infusion} effect={effect} chance={decision.Chance}% tag={decision.MatchedTag??"none"} theme={decision.ThemePercent}% choice={selected??"none"} payout={(liveReady?"test-live":"locked")}");
+            double chanceRoll = Rng.NextDouble(), themeRoll = Rng.NextDouble(), itemRoll = Rng.NextDouble();
+            string selected = decision.Select(chanceRoll, themeRoll, itemRoll);
+            if (traceDeath.Value) Logger.LogInfo(System.FormattableString.Invariant($"[ULC] RNG roll={chanceRoll:R} themeRoll={themeRoll:R} itemRoll={itemRoll:R} themePool={string.Join(",",decision.ThemePool)} randomPool={string.Join(",",decision.RandomPool)}"));
+            Logger.LogInfo($"[ULC] {(liveReady?"ROLL":"AUDIT")} {biome}/{originalPrefab} locationIndependent=true stars={stars} threat={(listedBoss?"boss":monster.Threat)} infusion={infusion} effect={effect} chance={decision.Chance}% tag={decision.MatchedTag??"none"} theme={decision.ThemePercent}% choice={selected??"none"} payout={(liveReady?"test-live":"locked")}");
             // When not live, the reason is the first failing gate in this order: unregistered
             // prefab, unverified provenance, then any other safety gate.
-            if (!liveReady) { if(!auditOnly.Value) Logger.LogInfo("[ULC] LIVE_BLOCKED " + originalPrefab + " reason=" + (bossSourcePrefab==null?"unregistered-prefab":!confirmedSeasonal?"unverified-provenance":"safety-gate")); return; }
+            if (!liveReady) { if(!auditOnly.Value) Logger.LogInfo("[ULC] LIVE_BLOCKED " + originalPrefab + " reason=" + (bossSourcePrefab==null?"unregistered-prefab":!provenanceConfirmed?"unverified-provenance":"safety-gate")); return; }
             if (selected == null) return;
             if(!rules.Items.ContainsKey(selected)) throw new InvalidOperationException("Unknown selected item " + selected);
 

@@ -40,18 +40,18 @@ if(!autoChestLive.Value)Logger.LogWarning("[ULC] Automatic chest rolls OFF: set 
 // Each binding needs nine pipe-separated fields. Empty world, chest, biome, location or prefab
 // fields are rejected, and so are player-built piece_ prefabs. Non-empty door fields mark a puzzle
 // binding, which is always refused.
-foreach(string s in verifiedBindings.Value.Split(new[]{';'},StringSplitOptions.RemoveEmptyEntries)){
-var p=s.Split('|');
-if(p.Length!=9||p[0]==""||p[1]==""||p[2]==""||p[3]==""||p[6]==""||p[6].StartsWith("piece_",StringComparison.OrdinalIgnoreCase)){Logger.LogWarning("[ULC] Invalid chest binding: "+s);continue;} if(p[7]!=""||p[8]!=""){Logger.LogWarning("[ULC] PUZZLE_BINDING_LOCKED "+p[1]);continue;}
+foreach(string binding in verifiedBindings.Value.Split(new[]{';'},StringSplitOptions.RemoveEmptyEntries)){
+var fields=binding.Split('|');
+if(fields.Length!=9||fields[0]==""||fields[1]==""||fields[2]==""||fields[3]==""||fields[6]==""||fields[6].StartsWith("piece_",StringComparison.OrdinalIgnoreCase)){Logger.LogWarning("[ULC] Invalid chest binding: "+binding);continue;} if(fields[7]!=""||fields[8]!=""){Logger.LogWarning("[ULC] PUZZLE_BINDING_LOCKED "+fields[1]);continue;}
 // Binding fields 2 to 6 must equal a row's biome, location, theme, room and prefab columns (r[0]
 // to r[4]), and exactly one row may match.
-var key=chestRows.Where(r=>r[0]==p[2]&&r[1]==p[3]&&r[2]==p[4]&&r[3]==p[5]&&r[4]==p[6]).ToArray();
+var matches=chestRows.Where(r=>r[0]==fields[2]&&r[1]==fields[3]&&r[2]==fields[4]&&r[3]==fields[5]&&r[4]==fields[6]).ToArray();
 // A binding is also rejected if an excluded row shares its biome, location and prefab, if its room
 // is UNRESOLVED, or if the location has any puzzle row.
-if(excludedRows.Any(r=>r[0]==p[2]&&r[1]==p[3]&&r[4]==p[6])||key.Length!=1||p[5]=="UNRESOLVED"||puzzleRows.Any(r=>r[0]==p[2]&&r[1]==p[3])){Logger.LogWarning("[ULC] Unverified/ambiguous chest binding rejected: "+s);continue;}
+if(excludedRows.Any(r=>r[0]==fields[2]&&r[1]==fields[3]&&r[4]==fields[6])||matches.Length!=1||fields[5]=="UNRESOLVED"||puzzleRows.Any(r=>r[0]==fields[2]&&r[1]==fields[3])){Logger.LogWarning("[ULC] Unverified/ambiguous chest binding rejected: "+binding);continue;}
 // Bindings are keyed by world plus chest ID, so the first one for a chest wins and later ones are
 // dropped.
-string bindingKey=p[0]+"|"+p[1]; if(bindings.ContainsKey(bindingKey)){Logger.LogWarning("[ULC] Duplicate chest binding rejected: "+s);continue;} bindings.Add(bindingKey,key[0]);}
+string bindingKey=fields[0]+"|"+fields[1]; if(bindings.ContainsKey(bindingKey)){Logger.LogWarning("[ULC] Duplicate chest binding rejected: "+binding);continue;} bindings.Add(bindingKey,matches[0]);}
 if(chestAudit.Value||chestLive.Value||autoChestLive.Value){try{
 // nativeDefaultKey stays null unless ZDOVars.s_addedDefaultItems exists as a static int, and a
 // null key blocks both chest paths below.
@@ -146,10 +146,10 @@ private static void FilterLegacyDrops(CharacterDrop __instance,ref List<KeyValue
     if(character.IsBoss()||!p.rules.CreaturesByPrefab.TryGetValue(registered.name,out regular)||!regular.Enabled||regular.Threat=="D")return;
   }
   // Items are matched by the shared item name (m_name), not by prefab name.
-  bool unique(KeyValuePair<GameObject,int> d){if(d.Key==null)return false;var i=d.Key.GetComponent<ItemDrop>(); return i!=null&&RewardPolicy.IsRegisteredReward(i.m_itemData.m_shared.m_name);}
+  bool IsUniqueDrop(KeyValuePair<GameObject,int> d){if(d.Key==null)return false;var i=d.Key.GetComponent<ItemDrop>(); return i!=null&&RewardPolicy.IsRegisteredReward(i.m_itemData.m_shared.m_name);}
   // The list is replaced only when a unique item is present, so drop lists with none are returned
   // as the same object.
-  if(!__result.Any(unique))return; __result=__result.Where(d=>!unique(d)).ToList();
+  if(!__result.Any(IsUniqueDrop))return; __result=__result.Where(d=>!IsUniqueDrop(d)).ToList();
   } catch(Exception e){ p.provenanceFault=true; p.Logger.LogError("[ULC] Legacy filter failed; payout locked: "+e); }
 }
 
@@ -176,7 +176,7 @@ private static void ChestDefaultsAdded(Container __instance,ZDO __state,bool __r
 try{var view=p.ChestView(__instance); if(view==null||!view.IsOwner()||view.GetZDO()!=__state||__state.GetBool(p.nativeDefaultKey.Value,false))return;
 var plan=p.BuildChestPlan(__instance,__state,true); if(plan!=null&&p.CanCommitChest(__instance,__state,plan,false))p.CommitChest(__instance,__state,plan,"native-default",0); }catch(Exception e){p.Logger.LogWarning("[ULC] CHEST_NATIVE_FAILED "+e);}
 }
-private Plugin.ChestPlan BuildChestPlan(Container chest,ZDO data,bool native){
+private ChestPlan BuildChestPlan(Container chest,ZDO data,bool native){
 if(ZNet.instance==null||!ZNet.instance.IsServer())return null;
   var prefab=RegisteredPrefab(data); string world=WorldId();
   string id=data.m_uid.ToString();
@@ -192,29 +192,29 @@ var pos=data.GetPosition();
 bool hasBinding=bindings.TryGetValue(world+"|"+id,out var bound);
 // Operator-bound chests are left to the open path, so a native roll never overrides a binding.
 if(native&&hasBinding)return null;
- string[] m=null; string evidence="none"; string saved="not-read";
+ string[] rule=null; string evidence="none"; string saved="not-read";
 // An operator binding is used only when chests are opened, the manual live flag is on and the
 // chest's current prefab still matches the bound row.
-if(!native&&hasBinding&&chestLive.Value&&bound[4]==prefab){m=bound;evidence="operator-binding";}
+if(!native&&hasBinding&&chestLive.Value&&bound[4]==prefab){rule=bound;evidence="operator-binding";}
 else if(autoChestLive.Value||chestAudit.Value){
   var prefabRow=RewardPolicy.ResolvePrefabChest(prefab,rows,excludedRows,IsPuzzleChestSite,swampChestPrefabPercent.Value);
-  if(prefabRow!=null){m=prefabRow;evidence="prefab-policy";}
+  if(prefabRow!=null){rule=prefabRow;evidence="prefab-policy";}
 // The matched rule ID is stored on the ZDO only when automatic rolls are live and the row comes
 // from the table, so later opens can find it through the recorded-rule lookup.
-if(m==null&&native){m=MatchGeneratedChest(chest,data,prefab,rows);evidence="generation-context";if(m!=null&&autoChestLive.Value&&rows.Contains(m)){data.Set(ChestRule,RewardPolicy.ChestRuleId(m));}}
-  if(m==null&&!native&&prefab==RewardPolicy.CatacombT4Rule[4]&&IsSelectedCatacombChest(data)){m=RewardPolicy.CatacombT4Rule;evidence="catacomb-t4-door";}
-  if(m==null&&!native){
-    m=RewardPolicy.ResolveRecordedChestRule(data.GetString(ChestRule,""),prefab,rows,excludedRows,IsPuzzleChestSite);
-    if(m!=null)evidence="recorded-generation-rule";
-    if(m==null&&prefab=="BFD_chest_loot"&&!excludedRows.Any(r=>r[1]=="BFD_Exterior"&&r[4]==prefab)){
-      m=RewardPolicy.SavedDungeonRule(chestRows,rows,"BFD_Exterior",data.GetString(BfdGenerationRoom,""),prefab,
+if(rule==null&&native){rule=MatchGeneratedChest(chest,data,prefab,rows);evidence="generation-context";if(rule!=null&&autoChestLive.Value&&rows.Contains(rule)){data.Set(ChestRule,RewardPolicy.ChestRuleId(rule));}}
+  if(rule==null&&!native&&prefab==RewardPolicy.CatacombT4Rule[4]&&IsSelectedCatacombChest(data)){rule=RewardPolicy.CatacombT4Rule;evidence="catacomb-t4-door";}
+  if(rule==null&&!native){
+    rule=RewardPolicy.ResolveRecordedChestRule(data.GetString(ChestRule,""),prefab,rows,excludedRows,IsPuzzleChestSite);
+    if(rule!=null)evidence="recorded-generation-rule";
+    if(rule==null&&prefab=="BFD_chest_loot"&&!excludedRows.Any(r=>r[1]=="BFD_Exterior"&&r[4]==prefab)){
+      rule=RewardPolicy.SavedDungeonRule(chestRows,rows,"BFD_Exterior",data.GetString(BfdGenerationRoom,""),prefab,
         puzzleRows.Any(r=>r[1]=="BFD_Exterior"),aioOrdinaryLive.Value,0.0f);
-      if(m!=null)evidence="server-generation-room";
+      if(rule!=null)evidence="server-generation-room";
     }
-    if(m==null&&chest!=null){AuditPuzzleChest(chest);m=ObserveChestContext(chest,prefab,id,rows);evidence="server-loaded";}
-    if(m==null)
+    if(rule==null&&chest!=null){AuditPuzzleChest(chest);rule=ObserveChestContext(chest,prefab,id,rows);evidence="server-loaded";}
+    if(rule==null)
     {
-      m=ResolveSavedChest(data,prefab,rows,out saved);
+      rule=ResolveSavedChest(data,prefab,rows,out saved);
       evidence="server-saved-context";
     }
   }
@@ -222,22 +222,22 @@ if(m==null&&native){m=MatchGeneratedChest(chest,data,prefab,rows);evidence="gene
   // rolling, so audit-only mode never pays.
   if(!autoChestLive.Value)return null;
 }
-if(m==null){if(chestAudit.Value)Logger.LogInfo((native?"[ULC] CHEST_NATIVE_DEFER":"[ULC] CHEST_NO_BINDING")+" id="+id+" prefab="+prefab+" pos="+ExactPosition(pos)+" saved="+saved);return null;}
-Logger.LogInfo("[ULC] CHEST_CLASSIFY id="+id+" evidence="+evidence+" location="+m[1]+" room="+m[3]+" tier="+m[5]+" chance="+m[6]+"%");
+if(rule==null){if(chestAudit.Value)Logger.LogInfo((native?"[ULC] CHEST_NATIVE_DEFER":"[ULC] CHEST_NO_BINDING")+" id="+id+" prefab="+prefab+" pos="+ExactPosition(pos)+" saved="+saved);return null;}
+Logger.LogInfo("[ULC] CHEST_CLASSIFY id="+id+" evidence="+evidence+" location="+rule[1]+" room="+rule[3]+" tier="+rule[5]+" chance="+rule[6]+"%");
 // A payout also needs the legacy filter installed and CheckLegacyChest to return Clear.
 if(!LiveReady()||!legacyDropReady||CheckLegacyChest(world,prefab,id,pos)!=LedgerResult.Clear)return null;
-var randomPool=RewardPolicy.AvailableRewardPool(rules.BiomePool(m[0]));
-var materials=PlanChestMaterials(world,id,m[0],m[5]);
+var randomPool=RewardPolicy.AvailableRewardPool(rules.BiomePool(rule[0]));
+var materials=PlanChestMaterials(world,id,rule[0],rule[5]);
 if(randomPool.Length==0&&!materials.Enabled)return null;
 // Both draws are seeded from world and chest ID, so reopening or replanning the same chest gives
 // the same roll.
-double n=double.Parse(m[6],CultureInfo.InvariantCulture); var rr=ChestDraw.ForChest(world,id,false);
-var decision=new Decision{Chance=n,RandomPool=randomPool};string y=decision.Select(rr.Item1,1,rr.Item2);
+double chance=double.Parse(rule[6],CultureInfo.InvariantCulture); var draw=ChestDraw.ForChest(world,id,false);
+var decision=new Decision{Chance=chance,RandomPool=randomPool};string item=decision.Select(draw.Chance,1,draw.Roll);
  // The legendary chance is zero when the unique pool is empty or no candidate is registered.
  // Example: a chance of 0.75 and a first value of 0.006 gives 0.6 < 0.75, so it hits, and with
  // four candidates a second value of 0.5 picks index 2.
- var legendaryDraw=ChestDraw.ForChest(world,id,true); double legendaryChance=randomPool.Length==0?0:RewardPolicy.LegendaryChestChance(m[0],legendaryChestPercent.Value,legendaryChestStepPercent.Value); string[] candidates=legendaryChance>0?RegisteredLegendaryCandidates():Array.Empty<string>(); if(candidates.Length==0)legendaryChance=0; string legendary=legendaryDraw.Item1*100<legendaryChance?candidates[(int)(legendaryDraw.Item2*candidates.Length)]:null;
-return new ChestPlan{Biome=m[0],Location=m[1],Room=m[3],Tier=m[5],Prefab=prefab,Chance=n,Roll=rr.Item1,Item=y,Pool=string.Join(",",randomPool),Puzzle=evidence=="catacomb-t4-door",LegendaryItem=legendary,LegendaryChance=legendaryChance,LegendaryRoll=legendaryDraw.Item1,Materials=materials};
+ var legendaryDraw=ChestDraw.ForChest(world,id,true); double legendaryChance=randomPool.Length==0?0:RewardPolicy.LegendaryChestChance(rule[0],legendaryChestPercent.Value,legendaryChestStepPercent.Value); string[] candidates=legendaryChance>0?RegisteredLegendaryCandidates():Array.Empty<string>(); if(candidates.Length==0)legendaryChance=0; string legendary=legendaryDraw.Chance*100<legendaryChance?candidates[(int)(legendaryDraw.Roll*candidates.Length)]:null;
+return new ChestPlan{Biome=rule[0],Location=rule[1],Room=rule[3],Tier=rule[5],Prefab=prefab,Chance=chance,Roll=draw.Chance,Item=item,Pool=string.Join(",",randomPool),Puzzle=evidence=="catacomb-t4-door",LegendaryItem=legendary,LegendaryChance=legendaryChance,LegendaryRoll=legendaryDraw.Chance,Materials=materials};
 }
 
 private bool CanCommitChest(Container chest,ZDO data,ChestPlan plan,bool reload)

@@ -263,9 +263,9 @@ namespace UniqueLootControl
             if (DungeonDB.instance == null || ZoneSystem.instance == null || ZDOMan.instance == null) return false;
             var pos = chest.GetPosition();
             var roomData = ZdoKey("s_roomData");
-            var oldArray = ZdoKey("s_rooms");
+            var legacyRooms = ZdoKey("s_rooms");
             failure = "room-keys-unavailable";
-            if (!roomData.HasValue || !oldArray.HasValue) return false;
+            if (!roomData.HasValue || !legacyRooms.HasValue) return false;
             // The scan covers sectors within DungeonLookupDistance of the chest's sector, not just
             // the chest's own sector.
             ZDOMan.instance.FindSectorObjects(chest.GetSector(), DungeonLookupDistance, nearby, new List<ZDO>());
@@ -283,7 +283,7 @@ namespace UniqueLootControl
                 var block = candidate.GetByteArray(roomData.Value, null);
                 // The legacy per-room keys are read only when the newer byte block is absent, so a
                 // generator is never decoded twice.
-                int legacyCount = block == null ? candidate.GetInt(oldArray.Value, 0) : 0;
+                int legacyCount = block == null ? candidate.GetInt(legacyRooms.Value, 0) : 0;
                 if (block == null && legacyCount <= 0) continue;
                 dungeons++;
                 foreach (var saved in ReadSavedRooms(candidate, block, legacyCount))
@@ -306,13 +306,13 @@ namespace UniqueLootControl
                         if (slotDungeon != null) { failure = "overlapping-chest-slots first=" + slotDungeon.m_uid + "/" + slotRoom + " second=" + candidate.m_uid + "/" + observed; return false; }
                         slotDungeon = candidate; slotRoom = observed;
                     }
-                    string room2;
-                    // On failure, room2 holds the template's failure reason, not a name. Only the
-                    // first such room is kept for diagnostics.
-                    if (!TryGetRoomTemplate(saved.Hash, out var template, out room2))
+                    string templateFailure;
+                    // On failure, templateFailure holds the template's failure reason, not a name.
+                    // Only the first such room is kept for diagnostics.
+                    if (!TryGetRoomTemplate(saved.Hash, out var template, out templateFailure))
                     {
                         if (rewardHashes.Contains(saved.Hash)) nearUnverified = true;
-                        if (firstNear == null) firstNear = room2 + " hash=" + saved.Hash + " dungeon=" + candidate.m_uid + " offset=" + ExactPosition(local);
+                        if (firstNear == null) firstNear = templateFailure + " hash=" + saved.Hash + " dungeon=" + candidate.m_uid + " offset=" + ExactPosition(local);
                         continue;
                     }
                     var half = template.Size * .5f;
