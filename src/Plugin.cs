@@ -324,13 +324,11 @@ public sealed partial class Plugin : BaseUnityPlugin
         harmony.Patch(
             spawnLocation,
             new HarmonyMethod(typeof(Plugin), nameof(EnterLocationScope)),
-            postfix: null,
             finalizer: restore
         );
         harmony.Patch(
             placeRoom,
             new HarmonyMethod(typeof(Plugin), nameof(EnterRoomScope)),
-            postfix: null,
             finalizer: restore
         );
     }
