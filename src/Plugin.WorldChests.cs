@@ -28,7 +28,7 @@ string root=Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location)
 // The tables must be filled before the binding loop below, because each binding is matched against
 // chest, excluded and puzzle rows.
 chestRows.AddRange(Table(root,"ChestRules.tsv",9)); puzzleRows.AddRange(Table(root,"PuzzleRules.tsv",9)); excludedRows.AddRange(Table(root,"ChestExcluded.tsv",6));
-swampChestPrefabPercent=Config.Bind("WorldLoot","SunkenCryptChestPrefabPercent",10.5,new ConfigDescription("Unique reward percentage for TreasureChest_sunkencrypt across the world.",new AcceptableValueRange<double>(0.0,100.0)));
+sunkenCryptChestPercent=Config.Bind("WorldLoot","SunkenCryptChestPrefabPercent",10.5,new ConfigDescription("Unique reward percentage for TreasureChest_sunkencrypt across the world.",new AcceptableValueRange<double>(0.0,100.0)));
 legendaryChestPercent=Config.Bind("WorldLoot","LegendaryChestPercent",0.5,new ConfigDescription("Independent legendary chance for eligible Mountain chests. 0 disables all legendary chest rolls.",new AcceptableValueRange<double>(0.0,100.0)));
 legendaryChestStepPercent=Config.Bind("WorldLoot","LegendaryChestStepPercent",0.25,new ConfigDescription("Percentage points added for each biome after Mountain.",new AcceptableValueRange<double>(0.0,100.0)));
 InitChestContext();
@@ -197,7 +197,7 @@ if(native&&hasBinding)return null;
 // chest's current prefab still matches the bound row.
 if(!native&&hasBinding&&chestLive.Value&&bound[4]==prefab){rule=bound;evidence="operator-binding";}
 else if(autoChestLive.Value||chestAudit.Value){
-  var prefabRow=RewardPolicy.ResolvePrefabChest(prefab,rows,excludedRows,IsPuzzleChestSite,swampChestPrefabPercent.Value);
+  var prefabRow=RewardPolicy.ResolvePrefabChest(prefab,rows,excludedRows,IsPuzzleChestSite,sunkenCryptChestPercent.Value);
   if(prefabRow!=null){rule=prefabRow;evidence="prefab-policy";}
 // The matched rule ID is stored on the ZDO only when automatic rolls are live and the row comes
 // from the table, so later opens can find it through the recorded-rule lookup.

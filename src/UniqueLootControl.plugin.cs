@@ -74,7 +74,7 @@ namespace UniqueLootControl
         const string ChestDone = "ULC.v1.chest_rolled";
         ConfigEntry<bool> chestAudit, chestLive, legacyFilter;
         ConfigEntry<string> verifiedBindings;
-        ConfigEntry<double> swampChestPrefabPercent, legendaryChestPercent, legendaryChestStepPercent;
+        ConfigEntry<double> sunkenCryptChestPercent, legendaryChestPercent, legendaryChestStepPercent;
         bool chestReady, legacyDropReady, nativeChestReady;
         ConfigEntry<bool> nativeChestGeneration;
         FieldInfo chestViewField;
