@@ -267,11 +267,11 @@ namespace UniqueLootControl {
             ZDO data = ChestView(chest)?.GetZDO();
             string prefab = RegisteredPrefab(data);
             Vector3 position = chest.transform.position;
-            string[] locations = PlacedLocations(position, out bool ambiguous, out _);
+            string[] locations = PlacedLocations(position, out bool incomplete, out _);
             string[] rooms = ObserveRooms(chest, out string parent, loadedRooms);
-            // A location is used only when exactly one placed location covers the chest and it is
-            // not ambiguous. Otherwise it stays null and the result becomes location-unresolved.
-            string location = locations.Length == 1 && !ambiguous ? locations[0] : null;
+            // A location is used only when exactly one placed location covers the chest and the
+            // lookup is complete. Otherwise it stays null and the result becomes location-unresolved.
+            string location = locations.Length == 1 && !incomplete ? locations[0] : null;
             // A chest is excluded when its prefab starts with "piece_", ignoring case, or when an
             // excluded row names both this location and this prefab.
             bool excluded = prefab != null && (prefab.StartsWith("piece_", StringComparison.OrdinalIgnoreCase)

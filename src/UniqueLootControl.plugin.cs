@@ -185,16 +185,15 @@ namespace UniqueLootControl
             failure = "anchor generator=" + generator + " dungeon=" + dungeon.m_uid + " room=" + observed;
             // The room-based rule is tried first. Location-based fallbacks below are reached only
             // when no ordinary rule matches the observed room.
-            var rooms = RewardPolicy.ResolveOrdinaryChest(candidates, prefab, null,
+            var ordinary = RewardPolicy.ResolveOrdinaryChest(candidates, prefab, null,
                 observed, excludedRows, IsPuzzleChestSite);
-            if (rooms != null) { failure = null; return rooms; }
+            if (ordinary != null) { failure = null; return ordinary; }
             var dungeonPos = dungeon.GetPosition();
-            bool intersects;
+            bool dungeonIncomplete;
             float dungeonDistance;
-            // Here the out flag "intersects" receives PlacedLocations' incomplete flag. Incomplete
-            // data or two placed locations in the dungeon's zone both reject the chest.
-            var placed = PlacedLocations(dungeonPos, out intersects, out dungeonDistance);
-            if (intersects || placed.Length > 1) return null;
+            // Incomplete data or two placed locations in the dungeon's zone both reject the chest.
+            var placed = PlacedLocations(dungeonPos, out dungeonIncomplete, out dungeonDistance);
+            if (dungeonIncomplete || placed.Length > 1) return null;
             string single = placed.Length == 1 ? placed[0] : null;
             // With no placed location, a single LocationProxy object near the dungeon can name the
             // site. More than one proxy, or one whose name cannot be read, counts as ambiguous and
