@@ -8,7 +8,7 @@ using Object = UnityEngine.Object;
 
 namespace UniqueLootControl.Tests
 {
-    /// <summary>Jobs 12-15: loot cue and beam, grade UI, Korean fallback, admin console.</summary>
+    /// <summary>Loot cue and beam, grade UI, Korean fallback, admin console.</summary>
     public class PresentationTests : WorldTest
     {
         private static readonly Color Unique = new Color(0.72f, 0.25f, 1f), Legendary = new Color(1f, 0.72f, 0.12f);

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace UniqueLootControl.Tests
 {
-    /// <summary>Jobs 10 (catacomb T4 reward) and 11 (puzzle audit).</summary>
+    /// <summary>The catacomb T4 reward and the puzzle audit.</summary>
     public class PuzzleTests : WorldTest
     {
         private const string Config = Live + "PuzzleAuditHooks = true\n[WorldLoot]\nAutoChestTestLive = true\nLegendaryChestPercent = 100\n";
